@@ -52,7 +52,7 @@ namespace GenLib.Utils
         /// This is the folder of the executing assembly, including the trailing backslash, and it
         /// is evaluated once when the type initialises.
         /// </summary>
-        public static string CodePath = _sCodeBase.Substring(0, _sCodeBase.LastIndexOf("\\")) + "\\";
+        public static string CodePath = _sCodeBase.Substring(0, _sCodeBase.LastIndexOf(System.IO.Path.DirectorySeparatorChar)) + "\\";
         private static string _sDataPath = "";
         #region Convenience Functions
 
@@ -771,6 +771,11 @@ namespace GenLib.Utils
     {
         public int NofStrips; // Number of individual strips
         public VertexList[] Strip;
+    }
+    public class VertexList
+    {
+        public int NofVertices; // Number of vertices in the list
+        public Vertex[] Vertex;
     }
 
 }

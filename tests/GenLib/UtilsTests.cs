@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using GenLib.Utils;
+using Xunit;
+
+namespace Tests.GenLib
+{
+    public class UtilsTests
+    {
+        static string NewTempDir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "genlib-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public void FileCleanerRemovesOnlyOldMatchingFilesOnIdle()
+        {
+            var dir = NewTempDir();
+            var old = Path.Combine(dir, "old.log");
+            var fresh = Path.Combine(dir, "fresh.log");
+            var other = Path.Combine(dir, "old.txt");
+            foreach (var f in new[] { old, fresh, other }) File.WriteAllText(f, "x");
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-10));
+            File.SetLastWriteTime(other, DateTime.Now.AddDays(-10));
+
+            FileCleaner.Instance.SetFolder(dir, "*.log", 5);
+            Application.RaiseIdle(EventArgs.Empty);
+
+            var sw = Stopwatch.StartNew();
+            while (File.Exists(old) && sw.ElapsedMilliseconds < 10000) Thread.Sleep(20);
+            Assert.False(File.Exists(old));
+            Assert.True(File.Exists(fresh));
+            Assert.True(File.Exists(other));
+        }
+
+        [Fact]
+        public void AutoRunScriptRunsOnceScriptOnceAndEverytimeScriptEachTime()
+        {
+            var once = TestPaths.Code("RunOnce.bat");
+            var every = TestPaths.Code("RunEverytime.bat");
+            var onceOut = TestPaths.Code("once.out");
+            var everyOut = TestPaths.Code("every.out");
+            File.Delete(onceOut);
+            File.Delete(everyOut);
+            File.WriteAllText(once, "#!/bin/sh\necho once >> '" + onceOut + "'\n");
+            File.WriteAllText(every, "#!/bin/sh\necho every >> '" + everyOut + "'\n");
+            Process.Start("chmod", "+x '" + once + "' '" + every + "'").WaitForExit();
+            var doneBefore = Directory.Exists("RunOnce.Done") ? Directory.GetFiles("RunOnce.Done").Length : 0;
+
+            AutoRunScript.RunScripts();
+            Assert.Equal(new[] { "once" }, File.ReadAllLines(onceOut));
+            Assert.False(File.Exists(once));
+            Assert.Equal(doneBefore + 1, Directory.GetFiles("RunOnce.Done", "RunOnce.bat_*.bat").Length);
+
+            Thread.Sleep(1100);
+            AutoRunScript.RunScripts();
+            var sw = Stopwatch.StartNew();
+            while ((!File.Exists(everyOut) || File.ReadAllLines(everyOut).Length < 2) && sw.ElapsedMilliseconds < 10000) Thread.Sleep(20);
+            Assert.Equal(new[] { "every", "every" }, File.ReadAllLines(everyOut));
+            Assert.Equal(new[] { "once" }, File.ReadAllLines(onceOut));
+            File.Delete(every);
+        }
+
+        [Fact]
+        public void EncryptionRoundTripsAndHandlesEmptyInput()
+        {
+            var secret = EncryptionManagement.EncryptToBase64("pa55 wörd");
+            Assert.NotEqual("pa55 wörd", secret);
+            Assert.Equal("pa55 wörd", EncryptionManagement.DecryptFromBase64(secret));
+            Assert.Equal("", EncryptionManagement.DecryptFromBase64(""));
+            Assert.Throws<ArgumentNullException>(() => EncryptionManagement.EncryptToBase64(null));
+        }
+
+        [Fact]
+        public void FixedSizeBufferOverwritesTheEarliestData()
+        {
+            var buffer = new FixedSizeBuffer<byte>(4);
+            Assert.Equal(0, buffer.Append(new byte[] { 1, 2, 3 }, 3));
+            Assert.Equal(1, buffer.Append(new byte[] { 4, 5 }, 2));
+            Assert.Equal(new byte[] { 2, 3, 4, 5 }, buffer.Data.Take(buffer.Length));
+
+            Assert.Equal(4, buffer.Append(new byte[] { 6, 7, 8, 9, 10 }, 5));
+            Assert.Equal(new byte[] { 7, 8, 9, 10 }, buffer.Data.Take(buffer.Length));
+
+            buffer.Remove(3);
+            Assert.Equal(new byte[] { 10 }, buffer.Data.Take(buffer.Length));
+            Assert.Throws<ArgumentOutOfRangeException>(() => buffer.Remove(-1));
+        }
+
+        [Fact]
+        public void HexTextFormatterWritesFullAndPartialLines()
+        {
+            var formatter = new HexTextFormatter();
+            formatter.AppendData(System.Text.Encoding.ASCII.GetBytes("ABCDEFGHIJKLMNOPQR"));
+            formatter.AppendData(new byte[] { 0x0D, 0x0A });
+
+            var lines = formatter.GetText().Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+            Assert.StartsWith("Offset(h) 00 01", lines[0]);
+            Assert.Equal(formatter.LineWidth, lines[1].Length);
+            Assert.Equal("00000000  41 42 43 44 45 46 47 48 49 4A 4B 4C 4D 4E 4F 50   ABCDEFGHIJKLMNOP", lines[2]);
+            Assert.StartsWith("00000010  51 52 0D 0A ", lines[3]);
+            Assert.Equal("QR..", lines[3].Substring(60).TrimEnd());
+            Assert.Equal(4, lines.Length);
+            Assert.Equal(20, formatter.TotalDataLength);
+        }
+
+        [Fact]
+        public void ImageHelperFitsFillsAndSavesJpeg()
+        {
+            Assert.Equal(new Size(50, 25), ImageHelper.GetAspectFitSize(new Size(200, 100), 50));
+            Assert.Equal(new Size(20, 10), ImageHelper.GetAspectFitSize(new Size(20, 10), 50));
+            Assert.Equal(new Size(20, 40), ImageHelper.GetAspectFitSize(new Size(100, 200), new Size(80, 40)));
+            Assert.Equal(new Size(50, 25), ImageHelper.GetAspectFillSize(new Size(20, 10), 50));
+
+            var file = Path.Combine(NewTempDir(), "pic.jpg");
+            using (var bmp = new Bitmap(8, 6))
+            {
+                ImageHelper.SaveJpeg(bmp, file, 150);
+            }
+            using (var img = Image.FromFile(file))
+            {
+                Assert.Equal(ImageFormat.Jpeg, img.RawFormat);
+                Assert.Equal(new Size(8, 6), img.Size);
+            }
+            Assert.Throws<ArgumentNullException>(() => ImageHelper.SaveJpeg(null, file, 50));
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System.IO;
+using GenLib.Utils;
+
+namespace Tests
+{
+    /// <summary>
+    /// Where the library reads and writes its files: the folder of GenLib.dll.
+    /// </summary>
+    public static class TestPaths
+    {
+        public static string CodeDir
+        {
+            get { return Path.GetDirectoryName(typeof(General).Assembly.Location); }
+        }
+
+        public static string Code(string name)
+        {
+            return Path.Combine(CodeDir, name);
+        }
+    }
+}
