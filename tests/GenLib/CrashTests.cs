@@ -42,6 +42,8 @@ namespace Tests.GenLib
         [Fact]
         public void AppCenterCrashCarriesDeviceIdsAndTheDiagnosticsZip()
         {
+            // The program has made its data folder by the time it crashes.
+            Assert.True(Directory.Exists(General.DataPath));
             var deviceFile = TestPaths.Code("device.txt");
             File.WriteAllText(deviceFile, "DEV-1\nDEV-2\n");
             ErrorReport failed = null;
