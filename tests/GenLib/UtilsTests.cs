@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using GenLib.Utils;
@@ -33,6 +34,8 @@ namespace Tests.GenLib
             File.SetLastWriteTime(other, DateTime.Now.AddDays(-10));
 
             FileCleaner.Instance.SetFolder(dir, "*.log", 5);
+            // Other tests' forms may have raised Idle already; the cleaner then waits ten minutes.
+            typeof(FileCleaner).GetField("m_lastClearUp", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(FileCleaner.Instance, DateTime.MinValue);
             Application.RaiseIdle(EventArgs.Empty);
 
             var sw = Stopwatch.StartNew();
