@@ -127,14 +127,16 @@ namespace Tests.GenLib
                 NBug.Handler.UnhandledException(null, new UnhandledExceptionEventArgs(new InvalidOperationException("fatal"), true));
 
                 Assert.True(Device.RebootIsScheduled);
-                var box = notice();
-                Assert.Equal("Rebooting now...", box.DetailMessage);
+                // Each Setup adds its handlers again, so one notice may stand per earlier Setup.
+                Thread.Sleep(300);
+                var boxes = Application.OpenForms.OfType<CrashReportMessageBox>().ToList();
+                Assert.Contains(boxes, b => b.DetailMessage == "Rebooting now...");
                 Assert.Single(Directory.GetFiles(NBug.Settings.StoragePath, "Exception_*.zip"));
                 var log = LogText();
                 Assert.Contains("Reboot in 600 s.", log);
                 Assert.Contains(">>> It's time to reboot <<<", log);
                 Assert.Contains("Reboot failed:", log);
-                box.Invoke((Action)box.Close);
+                boxes.ForEach(b => b.Invoke((Action)b.Close));
             }
             finally
             {
