@@ -13,6 +13,8 @@ namespace GenLib
         public int Correction_Thread_Period = 60;
         /// <summary>Minutes; the correction thread runs only when above 0.</summary>
         public int ModMin = 0;
+        /// <summary>The unit weights are shown in.</summary>
+        public GenLib.Periphery.Scale.UnitOfMessure DisplayWeightUnit = GenLib.Periphery.Scale.UnitOfMessure.Kg;
         /// <summary>The memory dump NBug writes on a fatal error; Full keeps reports local.</summary>
         public NBug.Enums.MiniDumpType FatalErrorMiniDump = NBug.Enums.MiniDumpType.None;
         public bool CrashReportSubmissionEnabled = false;

@@ -32,13 +32,6 @@ namespace Tests.GenLib
             }
         }
 
-        static bool WaitFor(Func<bool> condition)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition() && sw.ElapsedMilliseconds < 10000) Thread.Sleep(20);
-            return condition();
-        }
-
         [Fact]
         public void AppCenterCrashCarriesDeviceIdsAndTheDiagnosticsZip()
         {
@@ -120,7 +113,7 @@ namespace Tests.GenLib
 
             // A real report takes its time; hold it until the crash notice is up.
             Func<CrashReportMessageBox> notice = () => Application.OpenForms.OfType<CrashReportMessageBox>().FirstOrDefault();
-            Action<Exception, NBug.Core.Reporting.Info.Report> slowReport = (ex, report) => WaitFor(() => notice() != null && notice().Visible);
+            Action<Exception, NBug.Core.Reporting.Info.Report> slowReport = (ex, report) => Wait.For(() => notice() != null && notice().Visible);
             NBug.Settings.ProcessingException += slowReport;
             try
             {
@@ -191,7 +184,7 @@ namespace Tests.GenLib
 
                 automator.StandardInput.WriteLine("hello");
                 automator.StandardInput.Flush();
-                Assert.True(WaitFor(() => { lock (read) return read.ToString() == "hello\n"; }));
+                Assert.True(Wait.For(() => { lock (read) return read.ToString() == "hello\n"; }));
 
                 automator.StopAutomation();
                 Assert.Equal(1, stopped);

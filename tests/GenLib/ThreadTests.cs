@@ -9,13 +9,6 @@ namespace Tests.GenLib
 {
     public class ThreadTests
     {
-        static bool WaitFor(Func<bool> condition)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition() && sw.ElapsedMilliseconds < 10000) Thread.Sleep(20);
-            return condition();
-        }
-
         [Fact]
         public void TimerThreadFiresPeriodicallyAndStops()
         {
@@ -23,7 +16,7 @@ namespace Tests.GenLib
             int count = 0;
             timer.TimerEvent += () => Interlocked.Increment(ref count);
             timer.StartTimer(1, 20);
-            Assert.True(WaitFor(() => count >= 2));
+            Assert.True(Wait.For(() => count >= 2));
 
             timer.StopTimer();
             Assert.False(timer.TimerActive);
@@ -40,10 +33,10 @@ namespace Tests.GenLib
             bool forced = false;
             timer.TimerEvent += () => { forced = timer.ForcedEvent; Interlocked.Increment(ref count); };
             timer.StartTimer(2, 20);
-            Assert.True(WaitFor(() => timer.TimerActive));
+            Assert.True(Wait.For(() => timer.TimerActive));
 
             timer.FireNow = true;
-            Assert.True(WaitFor(() => count == 1));
+            Assert.True(Wait.For(() => count == 1));
             Assert.True(forced);
 
             Thread.Sleep(1500);
@@ -73,7 +66,7 @@ namespace Tests.GenLib
             Assert.Equal(11000, tThreads.CorrectionThread.TimerInterval);
 
             tThreads.StopThreadsAsync();
-            Assert.True(WaitFor(() => !tThreads.CorrectionThread.TimerActive && !tThreads.GPSThread.TimerActive));
+            Assert.True(Wait.For(() => !tThreads.CorrectionThread.TimerActive && !tThreads.GPSThread.TimerActive));
             Config.Vars = new ConfigVars();
         }
 

@@ -34,13 +34,13 @@ namespace Tests.GenLib
             File.SetLastWriteTime(other, DateTime.Now.AddDays(-10));
 
             FileCleaner.Instance.SetFolder(dir, "*.log", 5);
-            // Other tests' forms may have raised Idle already; the cleaner then waits ten minutes.
+            // A crash notice of another test may have raised Idle on its own thread: the cleaner
+            // then waits ten minutes, and its worker reports completion to that ended thread.
             typeof(FileCleaner).GetField("m_lastClearUp", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(FileCleaner.Instance, DateTime.MinValue);
+            typeof(FileCleaner).GetField("m_worker", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(FileCleaner.Instance, null);
             Application.RaiseIdle(EventArgs.Empty);
 
-            var sw = Stopwatch.StartNew();
-            while (File.Exists(old) && sw.ElapsedMilliseconds < 10000) Thread.Sleep(20);
-            Assert.False(File.Exists(old));
+            Assert.True(Wait.For(() => !File.Exists(old)));
             Assert.True(File.Exists(fresh));
             Assert.True(File.Exists(other));
         }
@@ -66,8 +66,7 @@ namespace Tests.GenLib
 
             Thread.Sleep(1100);
             AutoRunScript.RunScripts();
-            var sw = Stopwatch.StartNew();
-            while ((!File.Exists(everyOut) || File.ReadAllLines(everyOut).Length < 2) && sw.ElapsedMilliseconds < 10000) Thread.Sleep(20);
+            Wait.For(() => File.Exists(everyOut) && File.ReadAllLines(everyOut).Length == 2);
             Assert.Equal(new[] { "every", "every" }, File.ReadAllLines(everyOut));
             Assert.Equal(new[] { "once" }, File.ReadAllLines(onceOut));
             File.Delete(every);

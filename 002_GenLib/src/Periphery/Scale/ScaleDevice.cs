@@ -217,12 +217,13 @@ namespace GenLib.Periphery.Scale {
             Logger.Info(LogSource, msg);
             RaiseInternalLog(msg);
             LatestWeight = new TimedWeightData(args.Weight);
+            AppendHistory(args.Weight);
             if (VerboseLog) {
                 Logger.Debug(LogSource, string.Format("Weight updated at {0:s}: {1}", LatestWeight.Time, LatestWeight.Weight));
             }
             // After ResetPreviousWeight, on an underbody scale the first reading that is not in
             // motion becomes the new baseline. Readings in motion keep the flag set.
-            if (IsUnderbody && m_shouldRecapturePreviousWeight && !args.IsMotion) {
+            if (IsUnderbodyScale && m_shouldRecapturePreviousWeight && !args.IsMotion) {
                 PreviousWeight = args.Weight;
                 m_shouldRecapturePreviousWeight = false;
                 msg = string.Format("(MAJOR-EVENT) PreviousReading is reset to first stable weight: {0}", args.Weight);
@@ -463,7 +464,7 @@ namespace GenLib.Periphery.Scale {
         Queue<TimedWeightData> m_historyData = new Queue<TimedWeightData>();
         public List<TimedWeightData> HistoryData {
             get {
-                return new List<TimedWeightData>();
+                return new List<TimedWeightData>(m_historyData);
             }
         }
         /// <summary>

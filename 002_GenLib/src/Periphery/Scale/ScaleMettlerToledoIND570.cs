@@ -3,8 +3,6 @@ namespace GenLib.Periphery.Scale
     using System;
     using System.Text;
 
-    using GenLib.ConfigParameter.Attributes;
-    using GenLib.Logging;
     using GenLib.Periphery.DataSource;
     using GenLib.Utils;
 
@@ -158,7 +156,7 @@ namespace GenLib.Periphery.Scale
                         }
 
                         // parse weight
-                        if (!WeightData.TryParse(weightStr, status.Uom.ToString(), out weight))
+                        if (!WeightData.TryParse(weightStr, WeightData.GetStandardUomText(status.Uom), out weight))
                         {
                             failReason = $"Failed to parse Indicated Weight: \"{weightStr}\"";
                         }
