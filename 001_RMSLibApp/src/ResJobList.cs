@@ -2,22 +2,11 @@ using System.Data;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Web;
 using System.Windows.Forms;
-using WastedgeApi;
 using GenLib;
-using GenLib.Device;
-using GenLib.Mobile;
-using GenLib.Net.Wireless;
 using GenLib.Utils;
 using GenLib.Threads;
 using RMSLib.AppData;
-using GenLib.Scanner;
-using GenLib.Printer;
 using GenLib.Forms;
-using GenLib.Memory;
-using GenLib.Battery;
-using GenLib.BarCodes;
-using RMSLib.Forms;
-using GenLib.Device.External;
 
 namespace RMSLib.App
 {

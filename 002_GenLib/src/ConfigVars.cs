@@ -27,5 +27,7 @@ namespace GenLib
         /// <summary>Seconds before the restart or reboot after a fatal error.</summary>
         public int FatalErrorRebootMaxDelay = 60;
         public GenLib.Configuration.FatalErrorAction FatalErrorAction = GenLib.Configuration.FatalErrorAction.RestartProgram;
+        /// <summary>The kind of run: Residential or Commercial.</summary>
+        public string AppType = "Residential";
     }
 }
