@@ -59,7 +59,7 @@ namespace Microsoft.AppCenter.Crashes
         /// </summary>
         public static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            var report = new ErrorReport(e.ExceptionObject as Exception);
+            var report = new ErrorReport();
             if (ShouldProcessErrorReport != null && !ShouldProcessErrorReport(report))
             {
                 return;
@@ -83,20 +83,18 @@ namespace Microsoft.AppCenter.Crashes
 
     public class ErrorReport
     {
-        public ErrorReport(Exception exception)
+        public ErrorReport()
         {
             Id = Guid.NewGuid().ToString();
             Device = System.Environment.MachineName;
             AppStartTime = Process.GetCurrentProcess().StartTime;
             AppErrorTime = DateTime.Now;
-            Exception = exception;
         }
 
         public string Id { get; private set; }
         public string Device { get; private set; }
         public DateTimeOffset AppStartTime { get; private set; }
         public DateTimeOffset AppErrorTime { get; private set; }
-        public Exception Exception { get; private set; }
         public IEnumerable<ErrorAttachmentLog> Attachments { get; internal set; }
     }
 

@@ -17,5 +17,17 @@ namespace Tests
         {
             return Path.Combine(CodeDir, name);
         }
+
+        /// <summary>
+        /// Today's log, read while the library may still be writing it.
+        /// </summary>
+        public static string LogText()
+        {
+            var file = Code("log" + System.DateTime.Today.ToString("yyyyMMdd") + ".TXT");
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
     }
 }

@@ -23,15 +23,6 @@ namespace Tests.GenLib
             NBug.Settings.Destinations.Clear();
         }
 
-        static string LogText()
-        {
-            var file = TestPaths.Code("log" + DateTime.Today.ToString("yyyyMMdd") + ".TXT");
-            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                return new StreamReader(stream).ReadToEnd();
-            }
-        }
-
         [Fact]
         public void AppCenterCrashCarriesDeviceIdsAndTheDiagnosticsZip()
         {
@@ -55,7 +46,7 @@ namespace Tests.GenLib
                 File.Delete(deviceFile);
             }
 
-            Assert.Contains("Set user id to \"driver-7\"", LogText());
+            Assert.Contains("Set user id to \"driver-7\"", TestPaths.LogText());
             var attachments = failed.Attachments.ToList();
             Assert.Equal(2, attachments.Count);
             Assert.EndsWith("device.txt", attachments[0].FileName);
@@ -125,7 +116,7 @@ namespace Tests.GenLib
                 var boxes = Application.OpenForms.OfType<CrashReportMessageBox>().ToList();
                 Assert.Contains(boxes, b => b.DetailMessage == "Rebooting now...");
                 Assert.Single(Directory.GetFiles(NBug.Settings.StoragePath, "Exception_*.zip"));
-                var log = LogText();
+                var log = TestPaths.LogText();
                 Assert.Contains("Reboot in 600 s.", log);
                 Assert.Contains(">>> It's time to reboot <<<", log);
                 Assert.Contains("Reboot failed:", log);

@@ -15,7 +15,7 @@ namespace Tests.GenLib
             Logger.Warn("LogTests", "warned");
             Logger.Fatal("LogTests", "fatal");
 
-            var text = File.ReadAllText(TestPaths.Code("log" + DateTime.Today.ToString("yyyyMMdd") + ".TXT"));
+            var text = TestPaths.LogText();
             Assert.Contains("[LogTests] plain line", text);
             Assert.Contains("[LogTests] WARN warned", text);
             Assert.Contains("[LogTests] FATAL fatal", text);

@@ -29,15 +29,6 @@ namespace Tests.GenLib
             global::GenLib.Environment.Platform = global::GenLib.Environment.PlatformEnum.Win32;
         }
 
-        static string LogText()
-        {
-            var file = TestPaths.Code("log" + DateTime.Today.ToString("yyyyMMdd") + ".TXT");
-            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                return new StreamReader(stream).ReadToEnd();
-            }
-        }
-
         static byte[] Body(int length)
         {
             return Enumerable.Range(0, length).Select(i => (byte)i).ToArray();
@@ -47,13 +38,13 @@ namespace Tests.GenLib
         public void ClockResponseReachesTheHostClockAndIsMarkedProcessed()
         {
             rsClock.Process(new QResponse(41, new XmlLib("<out ok=\"yes\" SvrDT=\"20261214103000\"/>")));
-            var log = LogText();
+            var log = TestPaths.LogText();
             Assert.Contains("[Unable to set date/time to server date/time]", log);
             Assert.Contains("] SetSystemTime", log);
             Assert.Contains("Response 41 processed.", log);
 
             rsClock.Process(new QResponse(42, new XmlLib("<out ok=\"yes\" SvrDT=\"2026AB14103000\"/>")));
-            log = LogText();
+            log = TestPaths.LogText();
             Assert.Contains("Response 42 processed.", log);
             Assert.Contains("[Unable to set date/time to server date/time] Input string was not in a correct format.", log);
         }

@@ -12,40 +12,9 @@ using Xunit;
 
 namespace Tests.GenLib
 {
-    public class ScaleDeviceTests : IDisposable
+    public class ScaleDeviceTests : ScaleFixture
     {
         const string Sep = "\u0002\u0003\n\r";
-        readonly ScaleServer _server = new ScaleServer();
-        readonly BlockingCollection<ScaleDevice.PayloadParseCompletedEventArgs> _parsed = new BlockingCollection<ScaleDevice.PayloadParseCompletedEventArgs>();
-        readonly BlockingCollection<WeightUpdatedEventArgs> _updates = new BlockingCollection<WeightUpdatedEventArgs>();
-        TcpDataProvider _provider;
-        ScaleDevice _scale;
-
-        public void Dispose()
-        {
-            if (_scale != null) _scale.Dispose();
-            _server.Dispose();
-            Config.Vars = new ConfigVars();
-        }
-
-        T Start<T>(Func<DataProvider, T> create) where T : ScaleDevice
-        {
-            _provider = new TcpDataProvider("127.0.0.1", _server.Port);
-            T scale = create(_provider);
-            _scale = scale;
-            scale.PayloadParseCompleted += (s, e) => _parsed.Add(e);
-            scale.WeightUpdated += (s, e) => _updates.Add(e);
-            scale.Connect();
-            _server.Accept();
-            return scale;
-        }
-
-        void Feed(string frame)
-        {
-            _server.Send(frame);
-            ScaleDevice.PayloadParseCompletedEventArgs parsed;
-            Assert.True(_parsed.TryTake(out parsed, 5000));
-        }
 
         static string Elphinstone(float kg)
         {

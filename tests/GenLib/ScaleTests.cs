@@ -13,52 +13,8 @@ using Xunit;
 
 namespace Tests.GenLib
 {
-    public class ScaleTests : IDisposable
+    public class ScaleTests : ScaleFixture
     {
-        readonly ScaleServer _server = new ScaleServer();
-        readonly BlockingCollection<ScaleDevice.PayloadParseCompletedEventArgs> _parsed = new BlockingCollection<ScaleDevice.PayloadParseCompletedEventArgs>();
-        ScaleDevice _scale;
-
-        public void Dispose()
-        {
-            if (_scale != null) _scale.Dispose();
-            _server.Dispose();
-            Config.Vars = new ConfigVars();
-        }
-
-        TcpDataProvider NewProvider()
-        {
-            return new TcpDataProvider("127.0.0.1", _server.Port);
-        }
-
-        T Start<T>(T scale) where T : ScaleDevice
-        {
-            _scale = scale;
-            scale.PayloadParseCompleted += (s, e) => _parsed.Add(e);
-            scale.Connect();
-            _server.Accept();
-            return scale;
-        }
-
-        ScaleDevice.PayloadParseCompletedEventArgs Feed(string text)
-        {
-            _server.Send(text);
-            return NextParse();
-        }
-
-        ScaleDevice.PayloadParseCompletedEventArgs Feed(byte[] data)
-        {
-            _server.Send(data);
-            return NextParse();
-        }
-
-        ScaleDevice.PayloadParseCompletedEventArgs NextParse()
-        {
-            ScaleDevice.PayloadParseCompletedEventArgs result;
-            Assert.True(_parsed.TryTake(out result, 5000), "no payload parsed");
-            return result;
-        }
-
         static void AssertWeight(float amount, UnitOfMessure unit, WeightData actual)
         {
             Assert.Equal(amount, actual.Amount, 3);
@@ -68,7 +24,7 @@ namespace Tests.GenLib
         [Fact]
         public void IconixFramesGiveWeightsUnitsAndOverload()
         {
-            var scale = Start(new ScaleIconixLC44(NewProvider()));
+            var scale = Start(p => new ScaleIconixLC44(p));
             int overloads = 0;
             scale.OverLoaded += (s, e) => overloads++;
 
@@ -96,7 +52,7 @@ namespace Tests.GenLib
         [Fact]
         public void LoadRiteRecordsRaiseAddedOrSubtractedThenTheUpdate()
         {
-            var scale = Start(new ScaleLoadRiteLR920(NewProvider()));
+            var scale = Start(p => new ScaleLoadRiteLR920(p));
             var events = new List<string>();
             scale.WeightAdded += (s, e) => events.Add("added " + ((ScaleLoadRiteLR920.LoadRiteWeightEventArgs)e).SequenceNumber + " " + e.Weight + " latest " + scale.LatestWeight.Weight);
             scale.WeightSubtracted += (s, e) => events.Add("subtracted " + e.Weight);
@@ -116,7 +72,7 @@ namespace Tests.GenLib
         [Fact]
         public void ElphinstoneFramesGiveWeightPerChannel()
         {
-            var scale = Start(new ScaleElphinstone(NewProvider(), false));
+            var scale = Start(p => new ScaleElphinstone(p, false));
             const string sep = "\u0002\u0003\n\r";
 
             Assert.True(Feed("001234.5001" + sep).Succeed);
@@ -134,11 +90,12 @@ namespace Tests.GenLib
         [Fact]
         public void ElphinstoneReconnectsWhenNoDataArrives()
         {
-            var provider = NewProvider();
-            var scale = new ScaleElphinstone(provider) { NoDataTimeout = 2 };
             var statuses = new BlockingCollection<PeripheryDeviceStatus>();
-            provider.StatusChanged += (s, e) => statuses.Add(e.NewStatus);
-            Start(scale);
+            Start(p =>
+            {
+                p.StatusChanged += (s, e) => statuses.Add(e.NewStatus);
+                return new ScaleElphinstone(p) { NoDataTimeout = 2 };
+            });
 
             Assert.True(Task.Run(() => _server.Accept()).Wait(10000));
             Assert.True(Wait.For(() => statuses.Count >= 6));
@@ -157,16 +114,14 @@ namespace Tests.GenLib
         [Fact]
         public void MettlerStandardOutputWithStatusBytes()
         {
-            var scale = Start(new ScaleMettlerToledoIND570(NewProvider()));
+            var scale = Start(p => new ScaleMettlerToledoIND570(p));
             scale.Settings.ParseStatusBytes = true;
-            var updates = new BlockingCollection<WeightUpdatedEventArgs>();
-            scale.WeightUpdated += (s, e) => updates.Add(e);
 
             // two decimals, gross, negative, in motion, kg
             Feed(Standard(0x24, 0x1B, 0x20, "001234"));
             AssertWeight(-12.34f, UnitOfMessure.Kg, scale.LatestWeight.Weight);
             WeightUpdatedEventArgs update;
-            Assert.True(updates.TryTake(out update, 5000));
+            Assert.True(_updates.TryTake(out update, 5000));
             Assert.True(update.IsMotion);
 
             // one zero appended, lb
@@ -187,7 +142,7 @@ namespace Tests.GenLib
         [Fact]
         public void MettlerStandardOutputWithoutStatusBytesAndItsFraming()
         {
-            var scale = Start(new ScaleMettlerToledoIND570(NewProvider()));
+            var scale = Start(p => new ScaleMettlerToledoIND570(p));
             Feed(Standard(0x24, 0x1B, 0x21, "001234"));
             AssertWeight(1234f, UnitOfMessure.Kg, scale.LatestWeight.Weight);
 
@@ -204,10 +159,8 @@ namespace Tests.GenLib
         [Fact]
         public void MettlerCustomisedElevenByteFormat()
         {
-            var scale = Start(new ScaleMettlerToledoIND570(NewProvider()));
+            var scale = Start(p => new ScaleMettlerToledoIND570(p));
             scale.Settings.DataFormat = ScaleMettlerToledoIND570.DataFormat.Customised11Bytes;
-            var updates = new BlockingCollection<WeightUpdatedEventArgs>();
-            scale.WeightUpdated += (s, e) => updates.Add(e);
 
             var packets = new List<byte>();
             packets.Add(0x02);
@@ -217,7 +170,7 @@ namespace Tests.GenLib
             Feed(packets.ToArray());
             AssertWeight(99.5f, UnitOfMessure.Kg, scale.LatestWeight.Weight);
             WeightUpdatedEventArgs update;
-            Assert.True(updates.TryTake(out update, 5000));
+            Assert.True(_updates.TryTake(out update, 5000));
             Assert.Equal(99.5f, update.Weight.Amount);
             Assert.False(update.IsMotion);
         }
