@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -99,6 +100,9 @@ namespace Tests.GenLib
         {
             Config.Vars.FatalErrorAction = FatalErrorAction.RebootDevice;
             Config.Vars.FatalErrorRebootMaxDelay = 600;
+            // Each Setup adds its NBug handlers again; start from none so one notice stands.
+            foreach (var name in new[] { "InternalLogWritten", "ProcessingException" })
+                typeof(NBug.Settings).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             CrashReporter.Setup(true, null);
             if (Directory.Exists(NBug.Settings.StoragePath)) Directory.Delete(NBug.Settings.StoragePath, true);
 
@@ -111,16 +115,15 @@ namespace Tests.GenLib
                 NBug.Handler.UnhandledException(null, new UnhandledExceptionEventArgs(new InvalidOperationException("fatal"), true));
 
                 Assert.True(Device.RebootIsScheduled);
-                // Each Setup adds its handlers again, so one notice may stand per earlier Setup.
-                Thread.Sleep(300);
-                var boxes = Application.OpenForms.OfType<CrashReportMessageBox>().ToList();
-                Assert.Contains(boxes, b => b.DetailMessage == "Rebooting now...");
+                var box = notice();
+                Assert.Equal("Rebooting now...", box.DetailMessage);
                 Assert.Single(Directory.GetFiles(NBug.Settings.StoragePath, "Exception_*.zip"));
                 var log = TestPaths.LogText();
                 Assert.Contains("Reboot in 600 s.", log);
                 Assert.Contains(">>> It's time to reboot <<<", log);
                 Assert.Contains("Reboot failed:", log);
-                boxes.ForEach(b => b.Invoke((Action)b.Close));
+                box.Invoke((Action)box.Close);
+                Assert.True(Wait.For(() => notice() == null));
             }
             finally
             {
