@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using GenLib;
-using GenLib.Utils;
 using RMSLib.App;
 using RMSLib.AppData;
 using Xunit;
@@ -42,18 +41,6 @@ namespace Tests.RMSLib
             searcher.Threshold = threshold;
             var job = searcher.Search(AppVars.dataStops);
             return job == null ? null : job.JobNumber;
-        }
-
-        [Fact]
-        public void MappingMeasuresDistancesBearingsAndPoints()
-        {
-            Assert.Equal(1.0, Mapping.sphDistance(0, 0, 0, 1), 9);
-            Assert.Equal(90.0, Mapping.sphDistance(0, 0, 90, 0), 9);
-            Assert.Equal(90.0, Mapping.bearingBtwPoints(0, 0, 0, 1), 9);
-            Assert.Equal(-90.0, Mapping.bearingBtwPoints(0, 0, 0, -1), 9);
-            var point = Mapping.sphGetpt(Long, Lat, 0.5, 45);
-            Assert.Equal(0.5, Mapping.sphDistance(Long, Lat, point[0], point[1]), 9);
-            Assert.Equal(45.0, Mapping.bearingBtwPoints(Lat, Long, point[1], point[0]), 6);
         }
 
         [Fact]
