@@ -3,11 +3,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
-using GenLib;
 using GenLib.Periphery;
-using GenLib.Periphery.DataSource;
 using GenLib.Periphery.Scale;
 using Xunit;
 
