@@ -7,12 +7,12 @@ namespace Tests
     public static class Wait
     {
         /// <summary>
-        /// Waits up to ten seconds for the condition; returns its last value.
+        /// Waits up to ten seconds, or the given time, for the condition; returns its last value.
         /// </summary>
-        public static bool For(Func<bool> condition)
+        public static bool For(Func<bool> condition, int milliseconds = 10000)
         {
             var sw = Stopwatch.StartNew();
-            while (!condition() && sw.ElapsedMilliseconds < 10000) Thread.Sleep(20);
+            while (!condition() && sw.ElapsedMilliseconds < milliseconds) Thread.Sleep(20);
             return condition();
         }
     }

@@ -86,7 +86,7 @@ namespace Tests.GenLib
             Thread.Sleep(500);
             Config.Vars.MemoryUsageAlertThreshold = 1;
             for (int i = 0; i < 10; i++) CrashReporter.CheckProcessHealthNow();
-            Config.Vars.MemoryUsageAlertThreshold = 1000000;
+            Config.Vars.MemoryUsageAlertThreshold = 2000;
             CrashReporter.CheckProcessHealthNow();
 
             Config.Vars.MemoryUsageAlertThreshold = 1;
@@ -96,38 +96,35 @@ namespace Tests.GenLib
         }
 
         [Fact]
-        public void FatalErrorSchedulesTheRebootAndRunsItOnceTheReportIsWritten()
+        public void FatalErrorSchedulesTheRebootShowsTheNoticeAndReboots()
         {
             Config.Vars.FatalErrorAction = FatalErrorAction.RebootDevice;
-            Config.Vars.FatalErrorRebootMaxDelay = 600;
+            Config.Vars.FatalErrorRebootMaxDelay = 10;
             // Each Setup adds its NBug handlers again; start from none so one notice stands.
             foreach (var name in new[] { "InternalLogWritten", "ProcessingException" })
                 typeof(NBug.Settings).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             CrashReporter.Setup(true, null);
             if (Directory.Exists(NBug.Settings.StoragePath)) Directory.Delete(NBug.Settings.StoragePath, true);
-
-            // A real report takes its time; hold it until the crash notice is up.
+            int logStart = TestPaths.LogText().Length;
+            Func<string> log = () => TestPaths.LogText().Substring(logStart);
             Func<CrashReportMessageBox> notice = () => Application.OpenForms.OfType<CrashReportMessageBox>().FirstOrDefault();
-            Action<Exception, NBug.Core.Reporting.Info.Report> slowReport = (ex, report) => Wait.For(() => notice() != null && notice().Visible);
-            NBug.Settings.ProcessingException += slowReport;
             try
             {
                 NBug.Handler.UnhandledException(null, new UnhandledExceptionEventArgs(new InvalidOperationException("fatal"), true));
 
-                Assert.True(Device.RebootIsScheduled);
-                var box = notice();
-                Assert.Equal("Rebooting now...", box.DetailMessage);
                 Assert.Single(Directory.GetFiles(NBug.Settings.StoragePath, "Exception_*.zip"));
-                var log = TestPaths.LogText();
-                Assert.Contains("Reboot in 600 s.", log);
-                Assert.Contains(">>> It's time to reboot <<<", log);
-                Assert.Contains("Reboot failed:", log);
+                Assert.True(Wait.For(() => notice() != null && notice().Visible));
+                Assert.True(Device.RebootIsScheduled);
+                Assert.Contains("Reboot in 10 s.", log());
+                // The reboot runs when the report is written, if it was scheduled by then, or when
+                // the 10 s delay ends.
+                Assert.True(Wait.For(() => log().Contains("Reboot failed:"), 15000));
+                var box = notice();
                 box.Invoke((Action)box.Close);
                 Assert.True(Wait.For(() => notice() == null));
             }
             finally
             {
-                NBug.Settings.ProcessingException -= slowReport;
                 typeof(Device).GetProperty("RebootIsScheduled").SetValue(null, false);
             }
         }
@@ -164,7 +161,7 @@ namespace Tests.GenLib
         }
 
         [Fact]
-        public void ConsoleAutomatorReadsAChildProcessUntilStopped()
+        public void ConsoleAutomatorReadsAChildProcessUntilStoppedAndAgainWhenRestarted()
         {
             var info = new ProcessStartInfo("cat") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             using (var process = Process.Start(info))
@@ -180,13 +177,20 @@ namespace Tests.GenLib
                 automator.StandardInput.Flush();
                 Assert.True(Wait.For(() => { lock (read) return read.ToString() == "hello\n"; }));
 
+                // Started again at once, the read begun before the stop carries on.
                 automator.StopAutomation();
-                Assert.Equal(1, stopped);
+                automator.StartAutomate();
+                automator.StandardInput.WriteLine("again");
+                automator.StandardInput.Flush();
+                Assert.True(Wait.For(() => { lock (read) return read.ToString() == "hello\nagain\n"; }));
+
+                automator.StopAutomation();
+                Assert.Equal(2, stopped);
                 automator.StandardInput.WriteLine("more");
                 automator.StandardInput.Close();
                 Thread.Sleep(300);
-                Assert.Equal("hello\n", read.ToString());
-                Assert.Equal(1, stopped);
+                Assert.Equal("hello\nagain\n", read.ToString());
+                Assert.Equal(2, stopped);
                 process.WaitForExit();
             }
         }

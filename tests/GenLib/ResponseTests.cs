@@ -123,7 +123,7 @@ namespace Tests.GenLib
         }
 
         [Fact]
-        public void DownloadReturnsTheServersErrorText()
+        public void DownloadReturnsTheServersErrorTextAndClosesTheAnswer()
         {
             _server.Add("/e", "text/html", Encoding.ASCII.GetBytes("ERROR:No such file"));
             _server.Add("/page", "text/html", Encoding.ASCII.GetBytes("<html></html>"));
@@ -133,6 +133,11 @@ namespace Tests.GenLib
             error = "";
             Assert.False(piDownload.DownloadFile("Upgrade", "P", _server.Url("/page"), Path.Combine(_dir, "p"), ref error));
             Assert.Equal("Unable to download upgrade", error);
+
+            // Both error answers were closed, so the next download from this server goes through.
+            _server.Add("/g.bin", "application/octet-stream", Body(100));
+            error = "";
+            Assert.True(piDownload.DownloadFile("Upgrade", "G", _server.Url("/g.bin"), Path.Combine(_dir, "g.bin"), ref error), error);
         }
     }
 }

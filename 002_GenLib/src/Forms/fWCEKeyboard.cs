@@ -81,7 +81,7 @@ namespace GenLib.Forms
             foreach (char key in Keys)
             {
                 Button button = new Button();
-                button.Size = new System.Drawing.Size(40, 36);
+                button.Size = new System.Drawing.Size(key == ' ' ? 84 : 40, 36);
                 button.Tag = key.ToString();
                 button.Text = key == ' ' ? "Space" : key.ToString();
                 button.Click += new System.EventHandler(this.Key_Click);

@@ -47,6 +47,7 @@ namespace GenLib.PIForms
 			System.IO.FileStream fs=null;
 			System.IO.BinaryWriter bw=null;
 			System.IO.BinaryReader br=null;
+			System.Net.HttpWebResponse response=null;
 			bool bResult=false;
 
             GenLib.Utils.Log.Add("Download File Step 1", "Updating...");
@@ -59,7 +60,7 @@ namespace GenLib.PIForms
 				request.PreAuthenticate=false;
                 request.Timeout = 25000;
                 GenLib.Utils.Log.Add("Download File Step 3", "Updating...");
-				System.Net.HttpWebResponse response = (System.Net.HttpWebResponse) request.GetResponse();
+				response = (System.Net.HttpWebResponse) request.GetResponse();
 
                 GenLib.Utils.Log.Add("Download File Step 4", "Updating...");
 				if(!System.IO.Directory.Exists("Upgrade"))
@@ -139,6 +140,10 @@ namespace GenLib.PIForms
 				if(br != null)
 				{
 					br.Close();
+				}
+				if(response != null)
+				{
+					response.Close();
 				}
 			}
 

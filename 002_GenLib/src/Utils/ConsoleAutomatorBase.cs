@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace GenLib.Utils
@@ -21,6 +22,9 @@ namespace GenLib.Utils
     {
         protected bool stopAutomation;
 
+        // 1 while a read is pending; a start after a stop lets that read carry on.
+        private int reading;
+
         public StreamWriter StandardInput { get; protected set; }
 
         protected StreamReader StandardOutput { get; set; }
@@ -31,9 +35,14 @@ namespace GenLib.Utils
 
         protected void BeginReadAsync()
         {
+            if (Interlocked.Exchange(ref this.reading, 1) == 1)
+            {
+                return;
+            }
             var buffer = new char[1024];
             this.StandardOutput.ReadAsync(buffer, 0, buffer.Length).ContinueWith(task =>
             {
+                Interlocked.Exchange(ref this.reading, 0);
                 if (this.stopAutomation)
                 {
                     return;

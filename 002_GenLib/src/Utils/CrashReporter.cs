@@ -26,8 +26,8 @@ namespace GenLib.Utils
         static bool _stopCheckingMemoryUsage = false;
         static System.Threading.Timer _processMonitorTimer;
         /// <summary>
-        /// Created only in RestartOnFatalError. OnInternalLogWritten updates it when a restart or
-        /// reboot is already scheduled.
+        /// Created only in RestartOnFatalError, on its own thread after the restart or reboot is
+        /// scheduled, so OnInternalLogWritten may find it still null.
         /// </summary>
         static CrashReportMessageBox _crashMessageBox;
 
@@ -320,15 +320,21 @@ namespace GenLib.Utils
                 if (Device.RestartProgramIsScheduled)
                 {
                     Logger.Info(LogSource, ">>> It's time to restart the program <<< ");
-                    _crashMessageBox.DetailMessage = "Restarting now...";
-                    _crashMessageBox.Refresh();
+                    if (_crashMessageBox != null)
+                    {
+                        _crashMessageBox.DetailMessage = "Restarting now...";
+                        _crashMessageBox.Refresh();
+                    }
                     Device.RestartProgram();
                 }
                 else if (Device.RebootIsScheduled)
                 {
                     Logger.Info(LogSource, ">>> It's time to reboot <<< ");
-                    _crashMessageBox.DetailMessage = "Rebooting now...";
-                    _crashMessageBox.Refresh();
+                    if (_crashMessageBox != null)
+                    {
+                        _crashMessageBox.DetailMessage = "Rebooting now...";
+                        _crashMessageBox.Refresh();
+                    }
                     Device.Reboot();
                 }
             }

@@ -464,7 +464,9 @@ namespace GenLib.Periphery.Scale {
         Queue<TimedWeightData> m_historyData = new Queue<TimedWeightData>();
         public List<TimedWeightData> HistoryData {
             get {
-                return new List<TimedWeightData>(m_historyData);
+                lock (m_historyData) {
+                    return new List<TimedWeightData>(m_historyData);
+                }
             }
         }
         /// <summary>
@@ -476,14 +478,16 @@ namespace GenLib.Periphery.Scale {
                 return;
             }
             TimedWeightData data = new TimedWeightData(DateTime.Now, weight);
-            m_historyData.Enqueue(data);
+            lock (m_historyData) {
+                m_historyData.Enqueue(data);
 
-            while (true) {
-                TimedWeightData element = m_historyData.Peek();
-                if ((data.Time - element.Time).TotalSeconds <= m_historyLengthInSeconds) {
-                    break;
+                while (true) {
+                    TimedWeightData element = m_historyData.Peek();
+                    if ((data.Time - element.Time).TotalSeconds <= m_historyLengthInSeconds) {
+                        break;
+                    }
+                    m_historyData.Dequeue();
                 }
-                m_historyData.Dequeue();
             }
         }
 
