@@ -108,16 +108,16 @@ namespace RMSLib.App
         }
 
         /// <summary>
-        /// Rotates numbered snapshots before copying: with iMaxVersion 3, 003 is deleted, 002
-        /// becomes 003, 001 becomes 002, and the current file becomes the new 001.
+        /// Rotates numbered snapshots before writing: with iMaxVersion 3, 003 is deleted, 002
+        /// becomes 003, 001 becomes 002, and the session in memory is written as the new 001.
         /// </summary>
         public static void StoreVersion()
         {
             int iMaxVersion = 3; // saves limited number of sessions
             try
             {
-                // The save runs in the background, so the copy below can pick up the file as it
-                // stood before this save finishes.
+                // The save runs in the background, so the new 001 below is written from the
+                // session in memory rather than copied from the file being saved.
                 SaveSession();
                 // Counting down keeps each move from overwriting a file that has not been shifted
                 // yet.
@@ -133,8 +133,7 @@ namespace RMSLib.App
                     }
                 }
 
-                if (File.Exists(_sXmlFile))
-                    File.Copy(_sXmlFile, GenLib.Utils.General.DataPath + "session.001.xml.txt");
+                SessionDataSet.WriteXml(GenLib.Utils.General.DataPath + "session.001.xml.txt");
             }
             catch (Exception ex)
             {

@@ -100,10 +100,9 @@ namespace Tests.RMSLib
 
             for (int n = 1; n <= 3; n++)
                 File.WriteAllText(General.DataPath + "session." + n.ToString("000") + ".xml.txt", n.ToString());
-            // The copy into 001 races with the save that StoreVersion starts, so only the
-            // rotation is checked.
             aSession.StoreVersion();
             WaitSaved();
+            Assert.Contains(">R2<", File.ReadAllText(General.DataPath + "session.001.xml.txt"));
             Assert.Equal("2", File.ReadAllText(General.DataPath + "session.003.xml.txt"));
             Assert.Equal("1", File.ReadAllText(General.DataPath + "session.002.xml.txt"));
             Assert.False(File.Exists(General.DataPath + "session.004.xml.txt"));
