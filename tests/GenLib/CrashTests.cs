@@ -142,8 +142,10 @@ namespace Tests.GenLib
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
             File.WriteAllText(Path.Combine(dir, "b.log"), "b");
+            File.WriteAllText(Path.Combine(dir, "old.txt"), "c");
+            File.SetLastWriteTime(Path.Combine(dir, "old.txt"), DateTime.Now.AddDays(-10));
             var sender = new DiagnoDataSender { Subject = "test", Description = "none" };
-            sender.AddAttachments(dir, "*.txt");
+            sender.AddAttachments(dir, "*.txt", 5);
             Assert.Throws<ArgumentNullException>(() => sender.AddAttachments("", "*"));
 
             using (var zip = ZipFile.OpenRead(sender.PutAllAttachemntsInZip()))

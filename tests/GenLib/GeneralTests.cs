@@ -22,6 +22,12 @@ namespace Tests.GenLib
             public int Hidden { get { return _hidden; } set { _hidden = value; } }
         }
 
+        public class Stamp
+        {
+            public string Text = "{late}";
+            public DateTime When = new DateTime(2020, 1, 2);
+        }
+
         [Fact]
         public void ProgressDatesAndTimesConvertBothWays()
         {
@@ -68,7 +74,7 @@ namespace Tests.GenLib
             Assert.Equal(255, General.FromHex("FF"));
             Assert.Equal(0, General.FromHex("zz"));
             Assert.Equal(-1, General.FromHex("FFFFFFFF"));
-            Assert.Equal(0x78123456u, General.LeftRotate(0x12345678u, 8));
+            Assert.Equal(0x34567812u, General.LeftRotate(0x12345678u, 8));
 
             Assert.Equal(Color.FromArgb(255, 128, 0), General.HexColor("FF8000"));
             Assert.Equal(Color.Black, General.HexColor("#FF8000"));
@@ -91,17 +97,18 @@ namespace Tests.GenLib
         }
 
         [Fact]
-        public void GenerateHashDependsOnlyOnTheFileContent()
+        public void GenerateHashIsTheFilesMD5()
         {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string a = Path.Combine(dir, "a"), b = Path.Combine(dir, "b"), c = Path.Combine(dir, "c");
-            File.WriteAllText(a, new string('x', 100));
-            File.WriteAllText(b, new string('x', 100));
-            File.WriteAllText(c, "y" + new string('x', 99));
-
-            Assert.Equal(General.GenerateHash(a), General.GenerateHash(b));
-            Assert.NotEqual(General.GenerateHash(a), General.GenerateHash(c));
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            // One and two padding blocks, the 56-byte edge, and full blocks before the rest.
+            foreach (int size in new[] { 0, 3, 55, 56, 63, 64, 120, 200 })
+            {
+                var content = new byte[size];
+                new Random(size).NextBytes(content);
+                File.WriteAllBytes(file, content);
+                using (var md5 = System.Security.Cryptography.MD5.Create())
+                    Assert.Equal(BitConverter.ToString(md5.ComputeHash(content)).Replace("-", "").ToLower(), General.GenerateHash(file));
+            }
         }
 
         [Fact]
@@ -131,6 +138,12 @@ namespace Tests.GenLib
             Assert.Contains("*** 1 fields / properties are empty and hidden ***", text);
             Assert.Contains("Empty:\"\"", General.PrintObject(new Sample(), false));
             Assert.Equal("PrintObject: item is null.", General.PrintObject(null, false));
+
+            // Dates, braces in an element's values and a list's indexer print without errors.
+            text = General.PrintObject(new { Stamps = new List<Stamp> { new Stamp() } }, false);
+            Assert.Contains("Text:\"{late}\"", text);
+            Assert.Contains("When:\"" + new DateTime(2020, 1, 2) + "\"", text);
+            Assert.DoesNotContain("ERROR", text);
         }
 
         [Fact]

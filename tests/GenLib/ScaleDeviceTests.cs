@@ -47,9 +47,10 @@ namespace Tests.GenLib
             scale.WeightAlertActivated += (s, e) => alerts.Add("on");
             scale.WeightAlertDeactivated += (s, e) => alerts.Add("off");
 
+            // The scale repeats the same stable weight.
             for (int i = 0; i < 9 && alerts.Count == 0; i++)
             {
-                Feed(Iconix(150 + i));
+                Feed(Iconix(150));
                 Thread.Sleep(500);
             }
             Assert.Equal(new[] { "on" }, alerts);
@@ -57,7 +58,7 @@ namespace Tests.GenLib
 
             for (int i = 0; i < 9 && alerts.Count == 1; i++)
             {
-                Feed(Iconix(50 + i));
+                Feed(Iconix(50));
                 Thread.Sleep(500);
             }
             Assert.Equal(new[] { "on", "off" }, alerts);
@@ -151,6 +152,11 @@ namespace Tests.GenLib
 
             scale.Disconnect();
             Assert.NotNull(scale.Send("P\r\n"));
+
+            // Connected again, the scale reads the indicator again.
+            scale.Connect();
+            _server.Accept();
+            Assert.True(Feed(Iconix(7)).Succeed);
         }
 
         [Fact]

@@ -159,7 +159,10 @@ namespace Tests.GenLib
             var scale = Start(p => new ScaleMettlerToledoIND570(p));
             scale.Settings.DataFormat = ScaleMettlerToledoIND570.DataFormat.Customised11Bytes;
 
+            // An unreadable packet does not hold back the packets after it.
             var packets = new List<byte>();
+            packets.Add(0x02);
+            packets.AddRange(Encoding.ASCII.GetBytes("  12x.45  "));
             packets.Add(0x02);
             packets.AddRange(Encoding.ASCII.GetBytes("  123.45M "));
             packets.Add(0x02);

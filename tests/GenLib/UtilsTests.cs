@@ -33,16 +33,33 @@ namespace Tests.GenLib
             File.SetLastWriteTime(old, DateTime.Now.AddDays(-10));
             File.SetLastWriteTime(other, DateTime.Now.AddDays(-10));
 
+            // In each of two folders an old file that cannot be deleted (immutable) stands beside
+            // one that can; the others are still removed, whichever comes first.
+            var dir2 = NewTempDir();
+            var stuck = new[] { Path.Combine(dir, "stuck.log"), Path.Combine(dir2, "stuck.log") };
+            var old2 = Path.Combine(dir2, "old.log");
+            foreach (var f in new[] { old2, stuck[0], stuck[1] }) File.WriteAllText(f, "x");
+            foreach (var f in new[] { old2, stuck[0], stuck[1] }) File.SetLastWriteTime(f, DateTime.Now.AddDays(-10));
+            Process.Start("chattr", "+i '" + stuck[0] + "' '" + stuck[1] + "'").WaitForExit();
+
             FileCleaner.Instance.SetFolder(dir, "*.log", 5);
+            FileCleaner.Instance.SetFolder(dir2, "*.log", 5);
             // A crash notice of another test may have raised Idle on its own thread: the cleaner
             // then waits ten minutes, and its worker reports completion to that ended thread.
             typeof(FileCleaner).GetField("m_lastClearUp", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(FileCleaner.Instance, DateTime.MinValue);
             typeof(FileCleaner).GetField("m_worker", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(FileCleaner.Instance, null);
             Application.RaiseIdle(EventArgs.Empty);
 
-            Assert.True(Wait.For(() => !File.Exists(old)));
-            Assert.True(File.Exists(fresh));
-            Assert.True(File.Exists(other));
+            try
+            {
+                Assert.True(Wait.For(() => !File.Exists(old) && !File.Exists(old2)));
+                Assert.True(File.Exists(fresh));
+                Assert.True(File.Exists(other));
+            }
+            finally
+            {
+                Process.Start("chattr", "-i '" + stuck[0] + "' '" + stuck[1] + "'").WaitForExit();
+            }
         }
 
         [Fact]
@@ -121,7 +138,8 @@ namespace Tests.GenLib
             Assert.Equal(new Size(50, 25), ImageHelper.GetAspectFitSize(new Size(200, 100), 50));
             Assert.Equal(new Size(20, 10), ImageHelper.GetAspectFitSize(new Size(20, 10), 50));
             Assert.Equal(new Size(20, 40), ImageHelper.GetAspectFitSize(new Size(100, 200), new Size(80, 40)));
-            Assert.Equal(new Size(50, 25), ImageHelper.GetAspectFillSize(new Size(20, 10), 50));
+            Assert.Equal(new Size(100, 50), ImageHelper.GetAspectFillSize(new Size(20, 10), 50));
+            Assert.Equal(new Size(40, 80), ImageHelper.GetAspectFillSize(new Size(10, 20), new Size(40, 40)));
 
             var file = Path.Combine(NewTempDir(), "pic.jpg");
             using (var bmp = new Bitmap(8, 6))

@@ -17,6 +17,8 @@ namespace Tests.GenLib
             Assert.Equal(UnitOfMessure.Lb, w.Unit);
             Assert.True(WeightData.TryParse("314kgs", out w));
             Assert.Equal(314f, w.Amount);
+            Assert.True(WeightData.TryParse("4,300 kg", out w));
+            Assert.Equal(4300f, w.Amount);
             Assert.True(WeightData.TryParse("1,5 t", out w));
             Assert.Equal(1.5f, w.Amount);
             Assert.Equal(UnitOfMessure.Tonne, w.Unit);
@@ -76,6 +78,7 @@ namespace Tests.GenLib
             var gross = oneKg;
             gross.WeightType = WeightType.Gross;
             Assert.False(gross == oneKg);
+            Assert.Equal(WeightType.Gross, gross.ConvertTo(UnitOfMessure.Lb).WeightType);
 
             Assert.Equal("1,235 kg", WeightData.GetStandardWeightText(new WeightData(1234.6f)));
             Assert.Equal("1.500 t", WeightData.GetStandardWeightText(new WeightData(1.5f, UnitOfMessure.Tonne)));

@@ -33,6 +33,8 @@ namespace GenLib.Threads
         private readonly object _oTReset = new object();
         
         private System.Threading.Thread m_tTimer;
+        // Milliseconds since the type was first used; unlike TickCount it never wraps.
+        private static readonly System.Diagnostics.Stopwatch _oClock = System.Diagnostics.Stopwatch.StartNew();
 
         public tTimerThread(string psThreadName)
         {
@@ -62,6 +64,10 @@ namespace GenLib.Threads
 
             m_tTimer = new System.Threading.Thread(new System.Threading.ThreadStart(TimerProcess));
 
+            // Set here, not in the thread, so a StopTimer right after this call waits for the
+            // thread and its stop request is not cleared when the thread starts.
+            TimerDone=false;
+            TimerActive=true;
             Debug("START",true);
             m_tTimer.Start();
         }
@@ -282,8 +288,7 @@ namespace GenLib.Threads
 
         private void TimerProcess()
         {
-            long thisTimerMS=System.Environment.TickCount + TimerInterval;  
-            TimerDone=false;
+            long thisTimerMS=_oClock.ElapsedMilliseconds + TimerInterval;  
             FireNow=false;
 
             while(!TimerDone || FireNow)
@@ -293,11 +298,11 @@ namespace GenLib.Threads
 
                 if(ResetTimer) 
                 {
-                    thisTimerMS=System.Environment.TickCount + TimerInterval;
+                    thisTimerMS=_oClock.ElapsedMilliseconds + TimerInterval;
                     ResetTimer=false;
                 }
 
-                if(System.Environment.TickCount >= thisTimerMS  || FireNow)
+                if(_oClock.ElapsedMilliseconds >= thisTimerMS  || FireNow)
                 {
                     bool bForcedEvent=FireNow;
                     ForcedEvent=bForcedEvent;
@@ -327,11 +332,11 @@ namespace GenLib.Threads
                     if(bForcedEvent) 
                     { 
                         Debug("Forced",true);
-                        thisTimerMS=System.Environment.TickCount + TimerInterval;
+                        thisTimerMS=_oClock.ElapsedMilliseconds + TimerInterval;
                     }
                     else
                     {
-                        while(thisTimerMS<=System.Environment.TickCount)
+                        while(thisTimerMS<=_oClock.ElapsedMilliseconds)
                         {
                             thisTimerMS=thisTimerMS+TimerInterval;
                         }

@@ -320,20 +320,22 @@ namespace GenLib.Utils
                 if (Device.RestartProgramIsScheduled)
                 {
                     Logger.Info(LogSource, ">>> It's time to restart the program <<< ");
-                    if (_crashMessageBox != null)
+                    // The notice belongs to the thread that shows it, so it is updated there.
+                    CrashReportMessageBox box = _crashMessageBox;
+                    if (box != null && box.IsHandleCreated)
                     {
-                        _crashMessageBox.DetailMessage = "Restarting now...";
-                        _crashMessageBox.Refresh();
+                        box.Invoke((MethodInvoker)delegate { box.DetailMessage = "Restarting now..."; box.Refresh(); });
                     }
                     Device.RestartProgram();
                 }
                 else if (Device.RebootIsScheduled)
                 {
                     Logger.Info(LogSource, ">>> It's time to reboot <<< ");
-                    if (_crashMessageBox != null)
+                    // The notice belongs to the thread that shows it, so it is updated there.
+                    CrashReportMessageBox box = _crashMessageBox;
+                    if (box != null && box.IsHandleCreated)
                     {
-                        _crashMessageBox.DetailMessage = "Rebooting now...";
-                        _crashMessageBox.Refresh();
+                        box.Invoke((MethodInvoker)delegate { box.DetailMessage = "Rebooting now..."; box.Refresh(); });
                     }
                     Device.Reboot();
                 }

@@ -130,6 +130,11 @@ namespace GenLib.Utils
                     var pattern = string.IsNullOrEmpty(fi.Value.Pattern) ? "*" : fi.Value.Pattern;
                     foreach (var file in Directory.GetFiles(fp, pattern))
                     {
+                        // A days limit of 0 attaches files of any age.
+                        if (fi.Value.Days > 0 && (DateTime.Now - File.GetLastWriteTime(file)).TotalDays > fi.Value.Days)
+                        {
+                            continue;
+                        }
                         if (!addedFiles.ContainsKey(file))
                         {
                             Logger.Info(LogSource, string.Format("Adding file \"{0}\" to folder \"{1}\".", file, fp));

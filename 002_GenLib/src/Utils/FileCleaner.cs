@@ -154,7 +154,16 @@ namespace GenLib.Utils
                     for (int i = 0; i < folder.ToBeRemoved.Count; i++)
                     {
                         var fi = folder.ToBeRemoved[i];
-                        File.Delete(fi.FullName);
+                        // A file that cannot be deleted now leaves the list too, so the list drains
+                        // and the folder is scanned again later.
+                        try
+                        {
+                            File.Delete(fi.FullName);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Add(string.Format("Error occured:{0}", ex.Message), LogSource);
+                        }
                         indexesToBeRemoved.Add(i);
 
                         if (sw.ElapsedMilliseconds > 500)
@@ -164,7 +173,7 @@ namespace GenLib.Utils
                         }
                     }
                 }
-                catch (IOException ex)
+                catch (Exception ex)
                 {
                     Log.Add(string.Format("Error occured:{0}", ex.Message), LogSource);
                 }

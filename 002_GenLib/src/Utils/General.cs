@@ -211,14 +211,14 @@ namespace GenLib.Utils
             return String.Format("{0:x2}", iNum);
         }
         /// <summary>
-        /// Move the elements of iNum 'move' elements down
+        /// Move the elements of iNum 'move' elements up
         /// </summary>
         public static uint LeftRotate(uint iNum, int move) //translcted from the C version in wikipedia
         {
-            // Bits move toward the low end by move places, and those shifted out re-enter at the
-            // top. 0x12345678 with move 8 gives 0x78123456. C# masks shift counts to 5 bits, so
+            // Bits move toward the high end by move places, and those shifted out re-enter at the
+            // bottom. 0x12345678 with move 8 gives 0x34567812. C# masks shift counts to 5 bits, so
             // move 0 returns iNum unchanged.
-            return (iNum << 32 - move) | (iNum >> move);
+            return (iNum << move) | (iNum >> 32 - move);
         }
         /// <summary>
         /// Generate an MD5 checksum for the given file
@@ -233,10 +233,10 @@ namespace GenLib.Utils
             for (int indx = 0; indx < 64; indx++)
                 iK[indx] = (uint)Math.Floor(Math.Abs(Math.Sin(indx + 1)) * Math.Pow(2, 32));
 
-            iA0 = 0x76543210;//A
-            iB0 = 0xfedcba98;//B
-            iC0 = 0x98abcdef;//C
-            iD0 = 0x01234567;//D
+            iA0 = 0x67452301;//A
+            iB0 = 0xefcdab89;//B
+            iC0 = 0x98badcfe;//C
+            iD0 = 0x10325476;//D
             // The file is read in 64-byte blocks rather than loaded whole.
             BinaryReader reader = new BinaryReader(new FileStream(FileName, FileMode.Open, FileAccess.Read)); // Using a stream because we don't want to load a potentially huge file into memory
 
@@ -254,8 +254,8 @@ namespace GenLib.Utils
                 iD = iD0;
                 uint[] M = new uint[16];
                 for (var index = 0; index < 16; index++)
-                    M[index] = (uint)((block[index] * (uint)Math.Pow(2, 24)) + (block[index + 1] * (uint)Math.Pow(2, 16)) + (block[index + 2] * (uint)Math.Pow(2, 8)) + (block[index + 3] * ((uint)16 + index)));
-                for (int indx = 0; indx < 63; indx++)
+                    M[index] = BitConverter.ToUInt32(block, index * 4);
+                for (int indx = 0; indx < 64; indx++)
                 {
                     if (indx <= 15)
                         iA = FF(iA, iB, iC, iD, M[indx], iS[indx], iK[indx]);
@@ -280,9 +280,9 @@ namespace GenLib.Utils
             }
             reader.Close();
             byte[] newblock; //Padding
-            // A remainder longer than 56 bytes leaves no room for the 8-byte length, so two
-            // 64-byte blocks are used.
-            if (block.Length > (448 / 8))
+            // A remainder of 56 bytes or more leaves no room for the 0x80 byte and the 8-byte
+            // length, so two 64-byte blocks are used.
+            if (block.Length >= (448 / 8))
                 newblock = new byte[1024 / 8]; // use 2 512-bit chunks to make room for the length
             else
                 newblock = new byte[512 / 8];
@@ -296,12 +296,8 @@ namespace GenLib.Utils
             // the bytes in the machine's byte order.
             var ilength = BitConverter.GetBytes((iByteLength + (ulong)block.Length) * 8);
 
-            // Put the length of the original block with the padding bits in the last 64 bits of the 512
-            for (var indx = ilength.Length - 1; indx > ilength.Length - 8; indx--)
-                if (indx < 0)
-                    newblock[63 + indx - ilength.Length] = (byte)0x00;
-                else
-                    newblock[indx + 512 / 8 - ilength.Length] = ilength[indx];
+            // Put the length of the original block with the padding bits in the last 64 bits of newblock
+            ilength.CopyTo(newblock, newblock.Length - ilength.Length);
             // This runs once or twice, depending on the size chosen for newblock.
             for (var indx = 0; indx < newblock.Length / (512 / 8); indx++)
             {
@@ -312,8 +308,8 @@ namespace GenLib.Utils
                 iD = iD0;
                 uint[] M = new uint[16];
                 for (var index = 0; index < 16; index++)
-                    M[index] = (uint)((newblock[index] * (uint)Math.Pow(2, 24)) + (newblock[index + 1] * (uint)Math.Pow(2, 16)) + (newblock[index + 2] * (uint)Math.Pow(2, 8)) + (newblock[index + 3] * ((uint)16 + indx)));
-                for (int indx2 = 0; indx2 < 63; indx2++)
+                    M[index] = BitConverter.ToUInt32(newblock, indx * (512 / 8) + index * 4);
+                for (int indx2 = 0; indx2 < 64; indx2++)
                 {
                     if (indx2 <= 15)
                         iA = FF(iA, iB, iC, iD, M[indx2], iS[indx2], iK[indx2]);
@@ -334,9 +330,12 @@ namespace GenLib.Utils
                 iC0 += iC;
                 iD0 += iD;
             }
-            // Each word is printed with "x2", which is a minimum width, so the string length
-            // depends on the word values.
-            return ToHex(iA0) + ToHex(iB0) + ToHex(iC0) + ToHex(iD0); //Perfer readability over just returning a single uint128
+            // Each word is printed low byte first, two digits a byte, as MD5 digests are written.
+            var digest = new StringBuilder();
+            foreach (var word in new[] { iA0, iB0, iC0, iD0 })
+                foreach (var b in BitConverter.GetBytes(word))
+                    digest.Append(b.ToString("x2"));
+            return digest.ToString(); //Perfer readability over just returning a single uint128
         }
 
         private static uint FF(uint a, uint b, uint c, uint d, uint k, int s, uint i) //F function
@@ -357,7 +356,7 @@ namespace GenLib.Utils
         }
         private static uint G(uint X, uint Y, uint Z)
         {
-            return (X & Z) | (Y * ~Z);//11.3.ii
+            return (X & Z) | (Y & ~Z);//11.3.ii
         }
 
         private static uint HH(uint a, uint b, uint c, uint d, uint k, int s, uint i)//H function
@@ -376,7 +375,7 @@ namespace GenLib.Utils
         }
         private static uint I(uint X, uint Y, uint Z)
         {
-            return (Y ^ (X | ~X));//11.3.iv
+            return (Y ^ (X | ~Z));//11.3.iv
         }
 
         public static int FromHex(string psHex)
@@ -562,6 +561,8 @@ namespace GenLib.Utils
 
             foreach (var prop in item.GetType().GetProperties())
             {
+                // An indexer has no value without its arguments, so it is left out.
+                if (prop.GetIndexParameters().Length > 0) continue;
                 var value = prop.GetValue(item,null);
 
                 if (hideEmptyFields)
@@ -597,7 +598,7 @@ namespace GenLib.Utils
                     // enumerate a list of objects that also print themselves out
 
                     foreach (var list in (ICollection)value)
-                        sb.AppendFormat(PrintObject(list, hideEmptyFields, indent + 1));
+                        sb.Append(PrintObject(list, hideEmptyFields, indent + 1));
                 }
 
                 if (value == null)
@@ -609,7 +610,9 @@ namespace GenLib.Utils
 
                 var type = value.GetType();
 
-                if (type.IsPrimitive || type.Equals(typeof(String)) || type.IsEnum)
+                // Formattable values such as DateTime and decimal print as text: their members
+                // hold values of their own type, so walking them would never end.
+                if (type.IsPrimitive || type.Equals(typeof(String)) || type.IsEnum || value is IFormattable)
                 {
                     sb.AppendFormat("{0}:\"{1}\"", name, value);
 

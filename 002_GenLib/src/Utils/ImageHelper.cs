@@ -119,7 +119,9 @@ namespace GenLib.Utils
             float aspectRation = (float)width / (float)height;
 
             float clientAspectRatio = maxWidth / maxHeight;
-            if (aspectRation > clientAspectRatio)
+            // Fit takes the side that reaches the container first; fill takes the other side, so
+            // the result covers the container.
+            if ((aspectRation > clientAspectRatio) != fill)
             {
                 if (clientWidth > maxWidth || fill)
                 {

@@ -207,9 +207,11 @@ namespace GenLib.Periphery.Scale {
         public event EventHandler<WeightUpdatedEventArgs> WeightSubtracted;
 
         protected virtual void OnWeightUpdated(WeightUpdatedEventArgs args) {
-            // A reading equal to the last amount in kg is ignored. LatestWeight, the recapture of
-            // PreviousWeight and the sampled event then see only changes.
+            // A reading equal to the last amount in kg goes only to the weight alert check, whose
+            // timers need the later readings. LatestWeight, the recapture of PreviousWeight and the
+            // sampled event then see only changes.
             if (LatestWeight.Weight.AmountInKg == args.Weight.AmountInKg) {
+                CheckWeightAlert(args);
                 return;
             }
             String msg = string.Format("(MAJOR-EVENT) Weight Updated: {0}", args.Weight);
@@ -372,6 +374,12 @@ namespace GenLib.Periphery.Scale {
         public event EventHandler<StatusChangedEventArgs> StatusChanged;
 
         public virtual void Connect() {
+            // Disconnect removes this scale's handlers from the provider, so they are added again.
+            EventHelper.RemoveAllEventHandlersdSubscribedBySubscriber(m_dataProvider, this);
+            m_dataProvider.StatusChanged += m_dataProvider_StatusChanged;
+            m_dataProvider.TextReceived += HandleTextDataReceived;
+            m_dataProvider.BinaryDataReceived += HandleBinaryDataReceived;
+            m_dataProvider.ErrorOccurred += m_dataProvider_ErrorOccurred;
             m_dataProvider.Connect();
         }
         public virtual void Disconnect() {

@@ -75,6 +75,9 @@ namespace GenLib.Periphery.Scale
             {
                 // Packet counter, used only to label log messages within one buffer.
                 count++;
+                // Each packet starts with no failure, so an earlier bad packet does not hold back
+                // the valid ones after it.
+                failReason = string.Empty;
                 // locate the header
                 int startPos = -1;
                 // Bytes before the header are skipped, so garbage between packets is silently

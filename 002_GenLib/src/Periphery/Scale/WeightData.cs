@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace GenLib.Periphery.Scale
 {
@@ -199,13 +200,15 @@ namespace GenLib.Periphery.Scale
 
         public static bool TryParseWeightAmount(string weightStr, out float amount)
         {
-            // first try default number format inf (e.g. "4,300.7")
-            if (!float.TryParse(weightStr, NumberStyles.Float, DefaultCulture, out amount))
+            // first try default number format inf (e.g. "4,300.7"); a "," counts as a group
+            // separator only where three digits follow it, so "1,5" is left to the second attempt.
+            NumberStyles styles = Regex.IsMatch(weightStr ?? "", @",(?!\d{3}(\D|$))") ? NumberStyles.Float : NumberStyles.Float | NumberStyles.AllowThousands;
+            if (!float.TryParse(weightStr, styles, DefaultCulture, out amount))
             {
                 // now try to parse with decimal operator = ","  (e.g. Spain, France use 4.300,7)
                 NumberFormatInfo format = (NumberFormatInfo)DefaultCulture.NumberFormat.Clone();
-                // Only the decimal separator changes; group separator stays ",", so a value like
-                // "4,300" still parses by the first attempt as 4300.
+                // Only the decimal separator changes and group separators are not accepted, so
+                // "1,5" gives 1.5.
                 format.NumberDecimalSeparator = ",";
                 if (!float.TryParse(weightStr, NumberStyles.Float, format, out amount))
                 {
@@ -383,8 +386,8 @@ namespace GenLib.Periphery.Scale
             float sourceAmount = source.Amount;
             UnitOfMessure sourceUnit = source.Unit;
             float targetAmount = 0;
-            // Same unit returns the source unchanged, keeping its WeightType; every other path
-            // builds a new Net value.
+            // Same unit returns the source unchanged; every other path builds a new value of the
+            // source's WeightType.
             if (sourceUnit == targetUnit) return source;
             if (sourceUnit == UnitOfMessure.Kg)
             {
@@ -495,7 +498,7 @@ namespace GenLib.Periphery.Scale
 
             // Unhandled unit pairs leave targetAmount at 0, giving a zero weight in the target
             // unit.
-            return new WeightData(targetAmount, targetUnit);
+            return new WeightData(targetAmount, targetUnit) { WeightType = source.WeightType };
         }
 
         private static float KgToLb(float kg)
