@@ -51,14 +51,15 @@ namespace RMSLib.App
             double maxX = GpsLong + Threshold;
             double minY = GpsLat - Threshold;
             double maxY = GpsLat + Threshold;
-            // Bounds go into the filter through the current culture's ToString, so a comma decimal
-            // separator would change the expression.
+            // Bounds go into the filter with "." as the decimal point, as the expression reads
+            // numbers, whatever the culture.
+            var invariant = System.Globalization.CultureInfo.InvariantCulture;
             m_jobsWithinThreshold = new DataView(
                 allJobs.DataTable,
-                dStops.Fields.GeoX.ToString() + " >= " + minX.ToString() +
-                " and " + dStops.Fields.GeoX.ToString() + " <= " + maxX.ToString() +
-                " and " + dStops.Fields.GeoY.ToString() + " >= " + minY.ToString() +
-                " and " + dStops.Fields.GeoY.ToString() + " <= " + maxY.ToString() +
+                dStops.Fields.GeoX.ToString() + " >= " + minX.ToString(invariant) +
+                " and " + dStops.Fields.GeoX.ToString() + " <= " + maxX.ToString(invariant) +
+                " and " + dStops.Fields.GeoY.ToString() + " >= " + minY.ToString(invariant) +
+                " and " + dStops.Fields.GeoY.ToString() + " <= " + maxY.ToString(invariant) +
                 " and (" + dStops.Fields.JobStatus.ToString() + " = '' or " +
                 dStops.Fields.JobStatus.ToString() + " is null)", //exclude cancelled/done
                 "",
@@ -66,11 +67,10 @@ namespace RMSLib.App
 
             Log.Add("Stops Included: " + m_jobsWithinThreshold.Count.ToString(), "ArmLifted");
 
-            // JobDiagInfo is left from the previous search when nothing falls within the box.
+            JobDiagInfo.Clear();
+
             if (m_jobsWithinThreshold.Count == 0)
                 return null;
-
-            JobDiagInfo.Clear();
 
             return GetClosestJob();
         }
@@ -280,6 +280,7 @@ namespace RMSLib.App
                     coord.Distance = sphStreet;
                 }
             }
+            newPath.Dispose();
             return drClosest;
         }
     }

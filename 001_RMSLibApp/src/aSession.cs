@@ -26,6 +26,8 @@ namespace RMSLib.App
         static Hashtable _variables = new Hashtable();
         static DataSet _dsSession = null;
         static DataTable _dtVariables = null;
+        // Credentials that the log shows only as "***".
+        static readonly string[] _secretVariables = { "SKey", "PIN", "WastedgePassword" };
 
         class SaveSessionArgs
         {
@@ -98,7 +100,9 @@ namespace RMSLib.App
             VariablesDataTable.Clear();
             foreach (string key in _variables.Keys)
             {
-                VariablesDataTable.Rows.Add(new object[] { key, _variables[key] });
+                // The password is written encrypted; RefreshVariables decrypts it.
+                object value = key == "WastedgePassword" ? EncryptionManagement.EncryptToBase64(_variables[key].ToString()) : _variables[key];
+                VariablesDataTable.Rows.Add(new object[] { key, value });
             }
             VariablesDataTable.AcceptChanges();
         }
@@ -288,9 +292,9 @@ namespace RMSLib.App
             _variables.Clear();
             foreach (DataRow dr in VariablesDataTable.Rows)
             {
-                // Restored values are stored as read from the XML, so the getters convert them to
-                // strings again through GetVariable.
-                _variables[dr["varname"]] = dr["varvalue"];
+                // Restored values are stored as read from the XML, the password decrypted, so the
+                // getters convert them to strings again through GetVariable.
+                _variables[dr["varname"]] = dr["varname"].ToString() == "WastedgePassword" ? EncryptionManagement.DecryptFromBase64(dr["varvalue"].ToString()) : dr["varvalue"];
             }
         }
 
@@ -518,7 +522,7 @@ namespace RMSLib.App
                 if (key != "CRC" && key != "QSize")//skip checksum value
                 {
                     _variables[key] = pht[key].ToString();
-                    Log.Add(String.Format("\t{0}=\"{1}\"", key, _variables[key]), LogSource);
+                    Log.Add(String.Format("\t{0}=\"{1}\"", key, Array.IndexOf(_secretVariables, key) >= 0 ? "***" : _variables[key]), LogSource);
                 }
             }
             Log.Add("\t--- From XML --- ", LogSource);
@@ -527,7 +531,7 @@ namespace RMSLib.App
                 if (att.Name != "ok")//skip ok value
                 {
                     _variables[att.Name] = att.Value;
-                    Log.Add(String.Format("\t{0}=\"{1}\"", att.Name, _variables[att.Name]), LogSource);
+                    Log.Add(String.Format("\t{0}=\"{1}\"", att.Name, Array.IndexOf(_secretVariables, att.Name) >= 0 ? "***" : _variables[att.Name]), LogSource);
                 }
             }
             Log.Add("Store Login Details ------- ", LogSource);
@@ -543,8 +547,8 @@ namespace RMSLib.App
         }
 
         /// <summary>
-        /// Prefers the main file and falls back to the backup; both need the schema. A parse
-        /// failure is logged and returns false without trying the backup.
+        /// Prefers the main file and falls back to the backup; both need the schema. A main file
+        /// that fails to parse is logged and the backup is tried; a failure there returns false.
         /// </summary>
         public static bool Restore()
         {
@@ -552,14 +556,24 @@ namespace RMSLib.App
             {
                 if (File.Exists(_sXmlFile) && File.Exists(_sXsdFile))
                 {
-                    SessionDataSet.ReadXmlSchema(_sXsdFile);
-                    SessionDataSet.ReadXml(_sXmlFile);
-                    RefreshVariables();
-                    // Bin-on-board locations are reset and list listeners notified after the
-                    // tables are replaced.
-                    AppVars.dataBins.ResetBOBLocations();
-                    RMSLib.App.aEvents.ListsChanged();
-                    return true;
+                    try
+                    {
+                        SessionDataSet.ReadXmlSchema(_sXsdFile);
+                        SessionDataSet.ReadXml(_sXmlFile);
+                        RefreshVariables();
+                        // Bin-on-board locations are reset and list listeners notified after the
+                        // tables are replaced.
+                        AppVars.dataBins.ResetBOBLocations();
+                        RMSLib.App.aEvents.ListsChanged();
+                        return true;
+                    }
+                    catch (Exception ex)
+                    {
+                        // A save that failed midway leaves a partial main file; what it read is
+                        // dropped before the backup is read.
+                        GenLib.Utils.Log.Add(ex.Message, "Unable to restore session from the main file");
+                        SessionDataSet.Clear();
+                    }
                 }
                 if (File.Exists(_sXmlBakFile) && File.Exists(_sXsdFile))
                 {

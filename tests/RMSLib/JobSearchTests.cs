@@ -56,6 +56,18 @@ namespace Tests.RMSLib
             Assert.Equal(2, searcher.JobDiagInfo.Count);
 
             Assert.Null(Find(new ClosestJobSearcher(Lat + 1, Long, 0)));
+
+            // A culture with a decimal comma finds the same job.
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("Near", Find(searcher));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -63,7 +63,9 @@ namespace Tests.RMSLib
         [Fact]
         public void LoginAndRouteDetailsAreStoredWithoutTransportValues()
         {
+            int logStart = TestPaths.LogText().Length;
             Login("R12");
+            Assert.DoesNotContain("K1", TestPaths.LogText().Substring(logStart));
             Assert.True(aSession.HasLoggedIn);
             Assert.Equal("K1", aSession.SessionKey);
             Assert.Equal("D7", aSession.DriverID);
@@ -116,7 +118,9 @@ namespace Tests.RMSLib
             AddStop("J1", false, "GW");
             AppVars.dataBins.DataTable.Rows.Add("B1", "Depot", true);
             AppVars.dataBins.DataTable.Rows.Add("B2", "12 Main St", false);
+            typeof(aSession).GetProperty("WastedgePassword").SetValue(null, "pw-9");
             SaveAndWait(true);
+            Assert.DoesNotContain("pw-9", File.ReadAllText(_xml));
             int changed = 0;
             aEvents.OnListsChangedDelegate onChanged = () => changed++;
             aEvents.OnListsChanged += onChanged;
@@ -130,11 +134,16 @@ namespace Tests.RMSLib
                 Assert.Equal("", AppVars.dataBins.DataTable.Rows[0]["Location"]);
                 Assert.Equal("12 Main St", AppVars.dataBins.DataTable.Rows[1]["Location"]);
                 Assert.Equal(100000002, aSession.GetNextJobNumber());
+                Assert.Equal("pw-9", aSession.WastedgePassword);
 
+                // A save that failed midway left half a main file beside the backup.
                 File.Move(_xml, _bak);
+                var text = File.ReadAllText(_bak);
+                File.WriteAllText(_xml, text.Substring(0, text.Length / 2));
                 aSession.Clear(false);
                 Assert.True(aSession.Restore());
                 Assert.Equal("R3", aSession.RouteNumber);
+                Assert.Single(AppVars.dataStops.DataTable.Rows);
                 Assert.Equal(2, changed);
 
                 File.Delete(_xsd);
