@@ -64,10 +64,9 @@ namespace GenLib.Threads
 
             m_tTimer = new System.Threading.Thread(new System.Threading.ThreadStart(TimerProcess));
 
-            // Set here, not in the thread, so a StopTimer right after this call waits for the
-            // thread and its stop request is not cleared when the thread starts.
+            // Set here, not in the thread, so a StopTimer right after this call is not cleared
+            // when the thread starts; the thread then ends at once.
             TimerDone=false;
-            TimerActive=true;
             Debug("START",true);
             m_tTimer.Start();
         }
