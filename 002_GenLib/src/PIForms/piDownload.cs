@@ -74,7 +74,7 @@ namespace GenLib.PIForms
 				}
 				fs=System.IO.File.Create(psLocalFile);
                 GenLib.Utils.Log.Add("Download File Step 5", "Updating...");
-				if(response.ContentType=="text/html")
+				if(response.ContentType.StartsWith("text/html"))
 				{
 					System.IO.StreamReader pgrd=new System.IO.StreamReader(response.GetResponseStream());
 					string sError=pgrd.ReadToEnd();
@@ -104,12 +104,13 @@ namespace GenLib.PIForms
 						
 						bytesDownloaded=br.ReadBytes(4096);
 						
-						if(UpdateProgress != null)
+						if(UpdateProgress != null && response.ContentLength > 0)
 							UpdateProgress((int)Math.Floor((double)(iDownloaded * 10) / (double)response.ContentLength));
 
 					}
 
-					if(iDownloaded==response.ContentLength)
+					// A length of -1 (a chunked answer) is unknown, and the whole stream has been read.
+					if(iDownloaded==response.ContentLength || response.ContentLength < 0)
 					{
 						bResult=true;
 					}

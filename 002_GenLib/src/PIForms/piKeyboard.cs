@@ -9,7 +9,12 @@ namespace GenLib.PIForms
 
 		public static bool Show(string psTitle,ref string psText,int piMaxLength)
 		{
-			return WCEKeyboardForm.GetInput(psTitle,ref psText);
+			bool bResult=WCEKeyboardForm.GetInput(psTitle,ref psText);
+			if(bResult && piMaxLength > 0 && psText.Length > piMaxLength)
+			{
+				psText=psText.Substring(0,piMaxLength);
+			}
+			return bResult;
 		}
 
         public static bool Show(System.Windows.Forms.TextBox textBox)

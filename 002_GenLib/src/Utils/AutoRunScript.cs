@@ -72,6 +72,7 @@ namespace GenLib.Utils
                 thisProcess.StartInfo.Arguments = arguments;
                 thisProcess.StartInfo.UseShellExecute = true;
 				thisProcess.Exited += new EventHandler(thisProcess_Exited);
+                thisProcess.EnableRaisingEvents = true;
                 thisProcess.Start();
                 
                 if (wait)

@@ -101,12 +101,15 @@ namespace GenLib.Utils
 
         public void Clear()
         {
-            m_sb.Remove(0, m_sb.Length);
-            m_totalDataLength = 0;
-            m_lineCount = 0;
-            m_lastLine.Clear();
-            m_sb.AppendLine(GetHeader());
-            m_sb.AppendLine(new string('-', LineWidth));
+            lock (m_sb)
+            {
+                m_sb.Remove(0, m_sb.Length);
+                m_totalDataLength = 0;
+                m_lineCount = 0;
+                m_lastLine.Clear();
+                m_sb.AppendLine(GetHeader());
+                m_sb.AppendLine(new string('-', LineWidth));
+            }
         }
 
         public string GetHeader()
@@ -121,7 +124,10 @@ namespace GenLib.Utils
 
         public string GetText()
         {
-            return m_sb.ToString();
+            lock (m_sb)
+            {
+                return m_sb.ToString();
+            }
         }
     }
 }

@@ -172,10 +172,12 @@ namespace GenLib.Utils
 
             ImageCodecInfo info = GetEncoderInfo("image/jpeg");
             Encoder enc = Encoder.Quality;
-            EncoderParameters ep = new EncoderParameters(1);
-            EncoderParameter p = new EncoderParameter(enc, (long)quality);
-            ep.Param[0] = p;
-            image.Save(filename, info, ep);
+            using (EncoderParameters ep = new EncoderParameters(1))
+            {
+                EncoderParameter p = new EncoderParameter(enc, (long)quality);
+                ep.Param[0] = p;
+                image.Save(filename, info, ep);
+            }
         }
 
         private static ImageCodecInfo GetEncoderInfo(string mimeType)

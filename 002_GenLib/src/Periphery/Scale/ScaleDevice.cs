@@ -349,6 +349,9 @@ namespace GenLib.Periphery.Scale {
             EventHelper.RemoveAllEventHandlersdSubscribedBySubscriber(m_dataProvider, this);
             Disconnect();
             EventHelper.RemoveAllEventHandlers(this);
+            // Completing the subjects ends the sampling subscriptions and their timers.
+            m_weightUpdatedSub.OnCompleted();
+            m_errorOccurredSub.OnCompleted();
         }
         #endregion
 

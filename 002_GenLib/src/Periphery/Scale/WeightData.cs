@@ -110,9 +110,9 @@ namespace GenLib.Periphery.Scale
         /// <returns></returns>
         public override int GetHashCode()
         {
-            // Hash uses the raw amount and unit, so weights that are equal across units (1 kg and
-            // 1000 g) can hash differently.
-            return this.Amount.GetHashCode() + this.Unit.GetHashCode() + this.WeightType.GetHashCode();
+            // Hash uses the amount in kg, so weights that are equal across units (1 kg and 1000 g)
+            // hash alike.
+            return this.AmountInKg.GetHashCode() + this.WeightType.GetHashCode();
         }
 
         public override bool Equals(object obj)
