@@ -121,9 +121,11 @@ namespace Tests.GenLib
             Assert.True(_updates.TryTake(out update, 5000));
             Assert.True(update.IsMotion);
 
-            // one zero appended, lb
+            Assert.Equal(WeightType.Gross, scale.LatestWeight.Weight.WeightType);
+            // one zero appended, lb, net
             Feed(Standard(0x21, 0x00, 0x20, "001234"));
             AssertWeight(12340f, UnitOfMessure.Lb, scale.LatestWeight.Weight);
+            Assert.Equal(WeightType.Net, scale.LatestWeight.Weight.WeightType);
             // no decimal shift, grammes, tonnes and tons
             Feed(Standard(0x22, 0x00, 0x21, "001500"));
             AssertWeight(1500f, UnitOfMessure.Gramme, scale.LatestWeight.Weight);

@@ -163,6 +163,8 @@ namespace GenLib.Periphery.Scale
                         {
                             failReason = $"Failed to parse Indicated Weight: \"{weightStr}\"";
                         }
+                        // Gross or net as the status bytes give it.
+                        weight.WeightType = status.WeightType;
                     }
                 }
                 else
