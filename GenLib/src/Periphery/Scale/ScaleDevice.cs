@@ -524,8 +524,8 @@ namespace GenLib.Periphery.Scale {
         }
         #endregion
 
-        protected void ReconnectAfterInterval(int p) {
-            DataProvider.ReconnectAfterInterval(p);
+        protected void ReconnectAfterInterval(int milliseconds) {
+            DataProvider.ReconnectAfterInterval(milliseconds);
         }
 
         #region Scale attributes
@@ -579,9 +579,8 @@ namespace GenLib.Periphery.Scale {
                 }
                 // 1. status
                 bool stable = items[0] == "ST";
-                // The flag is true when the field reads "NT", and it is passed to the
-                // constructor's isNetWeight parameter, where true gives WeightType.Net.
-                bool gross = items[1] == "NT";
+                // 2. net ("NT") or gross
+                bool isNetWeight = items[1] == "NT";
                 string strWeight = items[2];
                 if (strWeight.Length < 3) {
                     return false;
@@ -628,7 +627,7 @@ namespace GenLib.Periphery.Scale {
                     Log.Add(failReason, LogSource);
                     return false;
                 }
-                IconixWeightEventArgs args = new IconixWeightEventArgs(weight, unit, stable, gross);
+                IconixWeightEventArgs args = new IconixWeightEventArgs(weight, unit, stable, isNetWeight);
                 OnWeightUpdated(args);
             }
             else {

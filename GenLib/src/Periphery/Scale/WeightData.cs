@@ -49,7 +49,7 @@ namespace GenLib.Periphery.Scale
         /// <returns></returns>
         public static implicit operator WeightData(int kg)
         {
-            return new WeightData((float)kg);
+            return new WeightData(kg);
         }
 
         public static implicit operator WeightData(float kg)
@@ -277,8 +277,8 @@ namespace GenLib.Periphery.Scale
             }
 
             s = s.Trim();
-            string[] s1 = s.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            if (s1.Length == 0)
+            string[] parts = s.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0)
             {
                 return false;
             }
@@ -286,23 +286,22 @@ namespace GenLib.Periphery.Scale
             float amount;
             UnitOfMessure uom = UnitOfMessure.Kg;
 
-            if (!TryParseWeightAmount(s1[0], out amount))
+            if (!TryParseWeightAmount(parts[0], out amount))
             {
                 // try combined string (e.g. "314kgs")
-                string s2 = s1[0].ToLower().Trim();
-                // Suffix fallback: "314kgs" ends with "s"? No; it matches "kgs" or "kg"-style
-                // keys, takes the text before the key as the amount, and the first dictionary
-                // entry that parses wins.
-                if (s2.Length >= 2)
+                string combined = parts[0].ToLower().Trim();
+                // Each unit key the text ends with is tried in dictionary order; the text before
+                // the key is the amount, and the first key whose amount parses wins.
+                if (combined.Length >= 2)
                 {
                     foreach (var kv in _uomList)
                     {
-                        if (s2.EndsWith(kv.Key))
+                        if (combined.EndsWith(kv.Key))
                         {
-                            int p = s2.LastIndexOf(kv.Key);
-                            // p > 0 requires some digits before the unit, so a bare unit like "kg"
-                            // is rejected.
-                            if (p > 0 && TryParseWeightAmount(s2.Substring(0, p), out amount))
+                            int unitPos = combined.LastIndexOf(kv.Key);
+                            // unitPos > 0 requires some digits before the unit, so a bare unit
+                            // like "kg" is rejected.
+                            if (unitPos > 0 && TryParseWeightAmount(combined.Substring(0, unitPos), out amount))
                             {
                                 result.Amount = amount;
                                 result.Unit = kv.Value;
@@ -315,7 +314,7 @@ namespace GenLib.Periphery.Scale
             }
             result.Amount = amount;
 
-            if (s1.Length > 1 && !TryParseUnitOfMeasurement(s1[1], out uom))
+            if (parts.Length > 1 && !TryParseUnitOfMeasurement(parts[1], out uom))
             {
                 return false;
             }
