@@ -59,7 +59,7 @@ namespace GenLib.Utils
         #region Database Functions
 
         /// <summary>
-        /// Get a formatted string treplesenting pDate
+        /// Get a formatted string representing pDate
         /// </summary>
         /// <param name="pDate"></param>
         /// <returns></returns>
@@ -111,7 +111,6 @@ namespace GenLib.Utils
         {
             if (string.IsNullOrEmpty(pDate)) return DateTime.MinValue;
 
-            string _tDate = pDate;
             // With fewer than 8 characters the defaults give day 2007, which DateTime rejects, so
             // such input is logged below and yields MinValue.
             int iHour = 0, iMinutes = 0, iSeconds = 0, iYear = 1, iMonth = 1, iDay = 2007;
@@ -120,18 +119,18 @@ namespace GenLib.Utils
                 // These parses run before the try, so non-numeric text throws FormatException to
                 // the caller. Only out-of-range values, such as month 13, are caught and logged
                 // below.
-                iYear = int.Parse(_tDate.Substring(0, 4));
-                iMonth = int.Parse(_tDate.Substring(4, 2));
-                iDay = int.Parse(_tDate.Substring(6, 2));
+                iYear = int.Parse(pDate.Substring(0, 4));
+                iMonth = int.Parse(pDate.Substring(4, 2));
+                iDay = int.Parse(pDate.Substring(6, 2));
             }
 
             // The time is read only when the string is exactly 14 characters. Lengths 8 to 13, or
             // above 14, give midnight of the parsed day.
             if (pDate.Length == 14)
             {
-                iHour = int.Parse(_tDate.Substring(8, 2));
-                iMinutes = int.Parse(_tDate.Substring(10, 2));
-                iSeconds = int.Parse(_tDate.Substring(12, 2));
+                iHour = int.Parse(pDate.Substring(8, 2));
+                iMinutes = int.Parse(pDate.Substring(10, 2));
+                iSeconds = int.Parse(pDate.Substring(12, 2));
             }
 
             try
@@ -162,10 +161,9 @@ namespace GenLib.Utils
             // ignored, so "20060612093000" gives 12 June 2006.
             try
             {
-                var tDate = pDate;
-                var year = int.Parse(tDate.Substring(0, 4));
-                var month = int.Parse(tDate.Substring(4, 2));
-                var day = int.Parse(tDate.Substring(6, 2));
+                var year = int.Parse(pDate.Substring(0, 4));
+                var month = int.Parse(pDate.Substring(4, 2));
+                var day = int.Parse(pDate.Substring(6, 2));
                 date = new DateTime(year, month, day);
             }
             catch (FormatException)
@@ -181,7 +179,7 @@ namespace GenLib.Utils
         {
             if (pDT == null) return null;
 
-            // return first treplen found...
+            // return first row found...
             foreach (DataRow dr in pDT.Rows)
             {
                 // Values are compared as strings with ordinal, case-sensitive equality, so DBNull
@@ -213,7 +211,7 @@ namespace GenLib.Utils
         /// <summary>
         /// Move the elements of iNum 'move' elements up
         /// </summary>
-        public static uint LeftRotate(uint iNum, int move) //translcted from the C version in wikipedia
+        public static uint LeftRotate(uint iNum, int move) //translated from the C version in wikipedia
         {
             // Bits move toward the high end by move places, and those shifted out re-enter at the
             // bottom. 0x12345678 with move 8 gives 0x34567812. C# masks shift counts to 5 bits, so
@@ -597,8 +595,8 @@ namespace GenLib.Utils
                 {
                     // enumerate a list of objects that also print themselves out
 
-                    foreach (var list in (ICollection)value)
-                        sb.Append(PrintObject(list, hideEmptyFields, indent + 1));
+                    foreach (var element in (ICollection)value)
+                        sb.Append(PrintObject(element, hideEmptyFields, indent + 1));
                 }
 
                 if (value == null)
