@@ -14,13 +14,13 @@ using GenLib.VTC;
 namespace GenLib.Utils
 {
     // AppCenter docs: https://docs.microsoft.com/en-us/appcenter/sdk/getting-started/windows-uwp
+    /// <summary>
+    /// Two crash paths live here: App Center via Init and NBug via Setup. Setup also runs a
+    /// memory check that throws on purpose after repeated overruns, so the crash handlers
+    /// restart the program or reboot the device.
+    /// </summary>
     public static class CrashReporter
     {
-        /// <summary>
-        /// Two crash paths live here: App Center via Init and NBug via Setup. Setup also runs a
-        /// memory check that throws on purpose after repeated overruns, so the crash handlers
-        /// restart the program or reboot the device.
-        /// </summary>
         static readonly string LogSource = "CrashReporter";
         static int _memUsageAlertCount = 0;
         static bool _stopCheckingMemoryUsage = false;
@@ -194,8 +194,8 @@ namespace GenLib.Utils
                     }
                 }
 
-                NBug.Settings.InternalLogWritten += (arg1, arg2) => OnInternalLogWritten(arg1, arg2);
-                NBug.Settings.ProcessingException += (arg1, arg2) => OnProcessingException(arg1, arg2);
+                NBug.Settings.InternalLogWritten += (message, category) => OnInternalLogWritten(message, category);
+                NBug.Settings.ProcessingException += (exception, report) => OnProcessingException(exception, report);
 
                 // Register NBug to handle any unhandled exception
                 AppDomain.CurrentDomain.UnhandledException += NBug.Handler.UnhandledException;
@@ -284,10 +284,10 @@ namespace GenLib.Utils
 
         }
 
-        private static void OnInternalLogWritten(string arg1, NBug.Enums.LoggerCategory arg2)
+        private static void OnInternalLogWritten(string message, NBug.Enums.LoggerCategory category)
         {
-            string s = "NBug: " + arg1;
-            switch(arg2)
+            string s = "NBug: " + message;
+            switch(category)
             {
                 case NBug.Enums.LoggerCategory.NBugInfo:
                     Logger.Info(LogSource, s);
@@ -307,15 +307,15 @@ namespace GenLib.Utils
             }
 
             // The message is logged before this check, even when it is empty.
-            if (string.IsNullOrEmpty(arg1))
+            if (string.IsNullOrEmpty(message))
             {
                 return;
             }
 
             // These NBug messages mean the report has been written or reporting has stopped. Only
             // then does the already scheduled restart or reboot go ahead.
-            if (arg1.Contains("Created a new report file") || arg1.Contains("An exception occurred") 
-                || arg1.Contains("Bug reporting is now disabled"))
+            if (message.Contains("Created a new report file") || message.Contains("An exception occurred") 
+                || message.Contains("Bug reporting is now disabled"))
             {
                 if (Device.RestartProgramIsScheduled)
                 {
@@ -346,9 +346,9 @@ namespace GenLib.Utils
         /// NBug calls this for a fatal exception. If a reboot is already scheduled, nothing more is
         /// done.
         /// </summary>
-        private static void OnProcessingException(Exception arg1, NBug.Core.Reporting.Info.Report arg2)
+        private static void OnProcessingException(Exception exception, NBug.Core.Reporting.Info.Report report)
         {
-            string s = string.Format("OnProcessingException: {0}", arg1.ToString());
+            string s = string.Format("OnProcessingException: {0}", exception.ToString());
             Logger.Fatal(LogSource, s);
             TrackEvent("Fatal error");
 
@@ -360,7 +360,7 @@ namespace GenLib.Utils
                     // Uses a separate thread because RestartOnFatalError blocks in ShowDialog. If
                     // the thread cannot start, the watchdog is enabled and the device reboots.
                     Thread t = new Thread(RestartOnFatalError);
-                    t.Start(arg1);
+                    t.Start(exception);
                 }
                 catch (Exception)
                 {
