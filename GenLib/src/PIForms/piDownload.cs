@@ -76,8 +76,8 @@ namespace GenLib.PIForms
                 GenLib.Utils.Log.Add("Download File Step 5", "Updating...");
 				if(response.ContentType.StartsWith("text/html"))
 				{
-					System.IO.StreamReader pgrd=new System.IO.StreamReader(response.GetResponseStream());
-					string sError=pgrd.ReadToEnd();
+					System.IO.StreamReader reader=new System.IO.StreamReader(response.GetResponseStream());
+					string sError=reader.ReadToEnd();
 					if(sError.StartsWith("ERROR:"))
 					{
 						sError=sError.Substring(6);

@@ -117,9 +117,9 @@ namespace GenLib.Utils
 
             using (var zip = new ZipFile(zipfile))
             {
-                foreach (var fi in m_folders)
+                foreach (var folder in m_folders)
                 {
-                    string fp = fi.Value.FullPath;
+                    string fp = folder.Value.FullPath;
                     if (!addedFolders.ContainsKey(fp))
                     {
                         zip.AddDirectoryByName(fp);
@@ -127,11 +127,11 @@ namespace GenLib.Utils
 
                         Logger.Info(LogSource, string.Format("Adding folder \"{0}\".", fp));
                     }
-                    var pattern = string.IsNullOrEmpty(fi.Value.Pattern) ? "*" : fi.Value.Pattern;
+                    var pattern = string.IsNullOrEmpty(folder.Value.Pattern) ? "*" : folder.Value.Pattern;
                     foreach (var file in Directory.GetFiles(fp, pattern))
                     {
                         // A days limit of 0 attaches files of any age.
-                        if (fi.Value.Days > 0 && (DateTime.Now - File.GetLastWriteTime(file)).TotalDays > fi.Value.Days)
+                        if (folder.Value.Days > 0 && (DateTime.Now - File.GetLastWriteTime(file)).TotalDays > folder.Value.Days)
                         {
                             continue;
                         }

@@ -65,7 +65,7 @@ namespace GenLib.Utils
             {
                 throw new ArgumentNullException("password");
             }
-            var inStream = new MemoryStream(Encoding.Unicode.GetBytes(password ?? ""));
+            var inStream = new MemoryStream(Encoding.Unicode.GetBytes(password));
             var outStream = new MemoryStream();
             EncryptionManagement.Encrypt(inStream, outStream);
             return Convert.ToBase64String(outStream.ToArray());

@@ -116,17 +116,17 @@ namespace GenLib.Utils
 
             var clientWidth = width;
             var clientHeight = height;
-            float aspectRation = (float)width / (float)height;
+            float aspectRatio = width / height;
 
             float clientAspectRatio = maxWidth / maxHeight;
             // Fit takes the side that reaches the container first; fill takes the other side, so
             // the result covers the container.
-            if ((aspectRation > clientAspectRatio) != fill)
+            if ((aspectRatio > clientAspectRatio) != fill)
             {
                 if (clientWidth > maxWidth || fill)
                 {
                     clientWidth = maxWidth;
-                    clientHeight = clientWidth / aspectRation;
+                    clientHeight = clientWidth / aspectRatio;
                 }
             }
             else
@@ -134,7 +134,7 @@ namespace GenLib.Utils
                 if (clientHeight > maxHeight || fill)
                 {
                     clientHeight = maxHeight;
-                    clientWidth = aspectRation * clientHeight;
+                    clientWidth = aspectRatio * clientHeight;
                 }
             }
 
